@@ -1,0 +1,67 @@
+using bnNETElasticSearchManagementService.Factories.Contracts;
+using bnNETElasticSearchManagementService.Services.Contracts;
+using ALVEDOR.Logging;
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
+
+namespace bnNETElasticSearchManagementService.Services
+{
+
+    class DownloadService : IDownloadService
+    {
+        private const string ElasticSearchOnlineDirectory = "Alvedor.ElasticSearch";
+        private const string RootUrl = "https://onlineupdate.example/_Alvedor.ElasticSearch";
+
+        private readonly ILogger _logger;
+
+        private readonly IHttpClientFactory _httpClientFactory;
+
+        public DownloadService(ILogger logger,
+                               IHttpClientFactory httpClientFactory)
+        {
+            _logger = logger;
+            _httpClientFactory = httpClientFactory;
+        }
+
+        public async Task<string> DownloadFileAsync(string remotePath, string filename)
+        {
+            _logger.LogTrace($"{nameof(DownloadService)}.{nameof(this.DownloadFileAsync)}({filename}, {remotePath})");
+
+            using var httpClient = _httpClientFactory.CreateHttpClient();
+
+            remotePath = remotePath.Trim('/');
+
+            var url = !string.IsNullOrEmpty(remotePath) ? $"{RootUrl}/{remotePath}/{filename}" : $"{RootUrl}/{filename}";
+
+            var response = await httpClient.GetAsync(url).ConfigureAwait(false);
+
+            if (!response.IsSuccessStatusCode)
+                throw new InvalidOperationException(response.ReasonPhrase);
+
+            var downloadZiel = !string.IsNullOrEmpty(remotePath) ? Path.Combine(Path.GetTempPath(), ElasticSearchOnlineDirectory, remotePath)
+                                                                 : Path.Combine(Path.GetTempPath(), ElasticSearchOnlineDirectory);
+            
+            if (!Directory.Exists(downloadZiel)) Directory.CreateDirectory(downloadZiel);
+
+            var fullFilename = Path.Combine(downloadZiel, filename);
+
+            if (File.Exists(fullFilename)) File.Delete(fullFilename);
+
+            if (response.Content != null)
+            {
+                var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+                using var fileStream = new FileStream(fullFilename, FileMode.Create);
+                await stream.CopyToAsync(fileStream).ConfigureAwait(false);
+            }
+            else
+            {
+                throw new InvalidOperationException("Es wurde kein Content gefunden.");
+            }
+
+            return fullFilename;
+        }
+    }
+
+}
