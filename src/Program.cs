@@ -19,6 +19,7 @@ using Quartz;
 using Quartz.Impl;
 using Topshelf;
 using Topshelf.Autofac;
+using ServiceControl = bnNETElasticSearchManagementService.Inftrastructure.ServiceControl;
 
 namespace bnNETElasticSearchManagementService {
     internal class Program {
@@ -53,7 +54,7 @@ namespace bnNETElasticSearchManagementService {
             });
         }
 
-        private static IContainer BuildContainer() {
+        internal static IContainer BuildContainer() {
             ContainerBuilder b = new ContainerBuilder();
 
             b.RegisterType<ServiceControl>().SingleInstance();
@@ -63,8 +64,12 @@ namespace bnNETElasticSearchManagementService {
                 elasticSearchPort = "9200";
             b.Register(_ => new IndexService("localhost", elasticSearchPort, "elastic", "<elastic-password>", "")).As<IIndexService>().SingleInstance();
 
+            var elasticSearchDirectory = ConfigurationManager.AppSettings["ElasticSearchDirectory"];
+            if (string.IsNullOrWhiteSpace(elasticSearchDirectory))
+                elasticSearchDirectory = ElasticSearchDirectory;
+
             //DtoElasticSearchDirectoryContainer
-            b.Register(_ => new DtoElasticSearchDirectoryContainer(ElasticSearchDirectory));
+            b.Register(_ => new DtoElasticSearchDirectoryContainer(elasticSearchDirectory));
 
             // bnNETElasticSearchManagementService.Model.ElasticSearchSettings
             b.RegisterType<ElasticSearchIndexPath>().SingleInstance();

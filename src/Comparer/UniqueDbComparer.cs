@@ -18,10 +18,8 @@ namespace bnNETElasticSearchManagementService.Comparer
 
         public int GetHashCode(DtoUniqueConnectionString uniqueConnStr)
         {
-            // This hashes case-sensitively while Equals ignores case, so entries that differ only
-            // in case can land in different hash groups.
-            var serverHashCode = uniqueConnStr.SqlServer.GetHashCode();
-            var dHashCode = uniqueConnStr.Database.GetHashCode();
+            var serverHashCode = StringComparer.CurrentCultureIgnoreCase.GetHashCode(uniqueConnStr.SqlServer ?? string.Empty);
+            var dHashCode = StringComparer.CurrentCultureIgnoreCase.GetHashCode(uniqueConnStr.Database ?? string.Empty);
             return serverHashCode ^ dHashCode;
         }
     }

@@ -73,7 +73,7 @@ namespace bnNETElasticSearchManagementService.Helper
 
             var trimmedPattern = schedulerPattern.Split(' ');
             var everyMinutes = trimmedPattern.FirstOrDefault();
-            var schedulers = Enumerable.Repeat(schedulerPattern, inputCount).ToList();
+            var schedulers = Enumerable.Repeat(GenerateScheduler(schedulerPattern), inputCount).ToList();
 
             if (string.IsNullOrEmpty(everyMinutes) ||
                 trimmedPattern.Length < 2 ||
@@ -120,8 +120,6 @@ namespace bnNETElasticSearchManagementService.Helper
                 counter++;
             }
 
-            // This list holds the wrapped "schedule => ..." lines, while the early returns hold
-            // the raw pattern.
             return result;
         }
 

@@ -77,7 +77,7 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(DeployLogstashStaticPipelineFiles)}({pathToUnzip})");
 
-            Extract(pathToUnzip, Path.Combine(_elasticSearchDirectory, @"logstash\pipelines"));
+            Extract(pathToUnzip, Path.Combine(_elasticSearchDirectory, "logstash", "pipelines"));
 
             _logstashPipelineService.FillAndCopyStaticPipelineTemplates();
         }
@@ -86,14 +86,14 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(DeployQueries)}({pathToUnzip})");
 
-            Extract(pathToUnzip, Path.Combine(_elasticSearchDirectory, @"logstash\pipelines"));
+            Extract(pathToUnzip, Path.Combine(_elasticSearchDirectory, "logstash", "pipelines"));
         }
 
         public void DeployTemplates(string pathToUnzip)
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(DeployTemplates)}({pathToUnzip})");
 
-            Extract(pathToUnzip, Path.Combine(_elasticSearchDirectory, @"elasticsearch\config\templates"));
+            Extract(pathToUnzip, Path.Combine(_elasticSearchDirectory, "elasticsearch", "config", "templates"));
         }
 
         public void DeployTools(string pathToUnzip)
@@ -195,9 +195,9 @@ namespace bnNETElasticSearchManagementService.Services
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(CheckAndUpdateResourceSettingsForServices)}()");
 
             // Dienste nur überwachen, wenn sie installiert sind
-            if (!File.Exists(Path.Combine(_elasticSearchDirectory, @"elasticsearch\config\jvm.options"))
-                || !File.Exists(Path.Combine(_elasticSearchDirectory, @"logstash\config\jvm.options"))
-                || !File.Exists(Path.Combine(_elasticSearchDirectory, @"logstash\bin\nssm.exe")))
+            if (!File.Exists(Path.Combine(_elasticSearchDirectory, "elasticsearch", "config", "jvm.options"))
+                || !File.Exists(Path.Combine(_elasticSearchDirectory, "logstash", "config", "jvm.options"))
+                || !File.Exists(Path.Combine(_elasticSearchDirectory, "logstash", "bin", "nssm.exe")))
             {
                 return;
             }
@@ -268,12 +268,12 @@ namespace bnNETElasticSearchManagementService.Services
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(FillElasticSearchConfigFiles)}()");
 
             // Fill ElasticSearch Config
-            var filePath = Path.Combine(_elasticSearchDirectory, @"elasticsearch\config\elasticsearch.yml");
+            var filePath = Path.Combine(_elasticSearchDirectory, "elasticsearch", "config", "elasticsearch.yml");
             var template = File.ReadAllText(filePath);
             File.WriteAllText(filePath, string.Format(template, _elasticSearchIndexPath.Escape(), _elasticSearchPort));
 
             // Fill Jvm Options
-            var ramFilePath = Path.Combine(_elasticSearchDirectory, @"elasticsearch\config\jvm.options");
+            var ramFilePath = Path.Combine(_elasticSearchDirectory, "elasticsearch", "config", "jvm.options");
             var ramTemplate = File.ReadAllText(ramFilePath);
             File.WriteAllText(ramFilePath, string.Format(ramTemplate, _elasticSearchRam));
         }
@@ -283,12 +283,12 @@ namespace bnNETElasticSearchManagementService.Services
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(FillLogstashConfigFiles)}()");
 
             // Fill Logstash Config (sets the number of parallel logstash pipelines that can run on a single virtual core to the optimum)
-            var logstashPath = Path.Combine(_elasticSearchDirectory, @"logstash\config\logstash.yml");
+            var logstashPath = Path.Combine(_elasticSearchDirectory, "logstash", "config", "logstash.yml");
             var logstashTemplate = File.ReadAllText(logstashPath);
             File.WriteAllText(logstashPath, string.Format(logstashTemplate, GetPipelineWorkerCount()));
 
             // Fill Logstash Jvm Options
-            var ramFilePath = Path.Combine(_elasticSearchDirectory, @"logstash\config\jvm.options");
+            var ramFilePath = Path.Combine(_elasticSearchDirectory, "logstash", "config", "jvm.options");
             var ramTemplate = File.ReadAllText(ramFilePath);
             File.WriteAllText(ramFilePath, string.Format(ramTemplate, _logstashRam));
         }
@@ -297,7 +297,7 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(FillKibanaConfigFiles)}()");
 
-            var kibanaPath = Path.Combine(_elasticSearchDirectory, @"kibana\config\kibana.yml");
+            var kibanaPath = Path.Combine(_elasticSearchDirectory, "kibana", "config", "kibana.yml");
             var kibanaTemplate = File.ReadAllText(kibanaPath);
             File.WriteAllText(kibanaPath,
                               string.Format(kibanaTemplate, @"kibana_system", @"<KIBANA_SYSTEM_PASSWORD>", _elasticSearchPort, _kibanaPort));
@@ -320,7 +320,7 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(DeployJdbcDriver)}({sourcePath})");
 
-            var targetPath = Path.Combine(_elasticSearchDirectory, @"logstash\drivers");
+            var targetPath = Path.Combine(_elasticSearchDirectory, "logstash", "drivers");
 
             if (!Directory.Exists(targetPath)) Directory.CreateDirectory(targetPath);
 
@@ -333,7 +333,7 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(DeployJdbcAuthDll)}({sourcePath})");
 
-            var targetPath = Path.Combine(_elasticSearchDirectory, @"logstash\jdk\bin");
+            var targetPath = Path.Combine(_elasticSearchDirectory, "logstash", "jdk", "bin");
 
             if (!Directory.Exists(targetPath)) Directory.CreateDirectory(targetPath);
 
@@ -346,7 +346,7 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(InstallOrUpdateElasticSearch)}({initialDeployment})");
 
-            var cmdFile = Path.Combine(_elasticSearchDirectory, "elasticsearch", @"bin\elasticsearch-service.bat");
+            var cmdFile = Path.Combine(_elasticSearchDirectory, "elasticsearch", "bin", "elasticsearch-service.bat");
 
             // "Alte" ElasticSearch Dienstbeschreibung entfernen (wurde nicht von ALVEDOR erzeugt)
             if (!initialDeployment)
@@ -370,8 +370,8 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(NssmInstallService)}({serviceName}, {startType})");
 
-            var nssm = Path.Combine(_elasticSearchDirectory, serviceName, @"bin\nssm.exe");
-            var serviceCmd = Path.Combine(_elasticSearchDirectory, serviceName, @"bin\" + serviceName + @".bat");
+            var nssm = Path.Combine(_elasticSearchDirectory, serviceName, "bin", "nssm.exe");
+            var serviceCmd = Path.Combine(_elasticSearchDirectory, serviceName, "bin", serviceName + @".bat");
 
             if (!File.Exists(nssm))
                 throw new FileNotFoundException("nssm.exe wurde noch nicht korrekt deployed. Bitte kopieren Sie diese manuell und versuchen Sie es erneut.");
@@ -410,7 +410,7 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(NssmEditService)}({serviceName}, {propertyName}, {value})");
 
-            var nssm = Path.Combine(_elasticSearchDirectory, serviceName, @"bin\nssm.exe");
+            var nssm = Path.Combine(_elasticSearchDirectory, serviceName, "bin", "nssm.exe");
 
             if (!File.Exists(nssm))
                 throw new FileNotFoundException("nssm.exe wurde noch nicht korrekt deployed. Bitte kopieren Sie diese manuell und versuchen Sie es erneut.");
@@ -425,7 +425,7 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(NssmRemoveService)}({serviceName})");
 
-            var nssm = Path.Combine(_elasticSearchDirectory, serviceName, @"bin\nssm.exe");
+            var nssm = Path.Combine(_elasticSearchDirectory, serviceName, "bin", "nssm.exe");
 
             if (!File.Exists(nssm))
                 throw new FileNotFoundException("nssm.exe wurde nicht gefunden. Bitte kopieren Sie diese manuell und versuchen Sie es erneut.");

@@ -2,6 +2,7 @@ using bnNETElasticSearchManagementService.Factories.Contracts;
 using bnNETElasticSearchManagementService.Services.Contracts;
 using ALVEDOR.Logging;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -15,6 +16,7 @@ namespace bnNETElasticSearchManagementService.Services
         private const string RootUrl = "https://onlineupdate.example/_Alvedor.ElasticSearch";
 
         private readonly ILogger _logger;
+        private readonly string _rootUrl;
 
         private readonly IHttpClientFactory _httpClientFactory;
 
@@ -23,6 +25,9 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger = logger;
             _httpClientFactory = httpClientFactory;
+            _rootUrl = ConfigurationManager.AppSettings["OnlineUpdateUrl"];
+            if (string.IsNullOrWhiteSpace(_rootUrl))
+                _rootUrl = RootUrl;
         }
 
         public async Task<string> DownloadFileAsync(string remotePath, string filename)
@@ -33,7 +38,7 @@ namespace bnNETElasticSearchManagementService.Services
 
             remotePath = remotePath.Trim('/');
 
-            var url = !string.IsNullOrEmpty(remotePath) ? $"{RootUrl}/{remotePath}/{filename}" : $"{RootUrl}/{filename}";
+            var url = !string.IsNullOrEmpty(remotePath) ? $"{_rootUrl}/{remotePath}/{filename}" : $"{_rootUrl}/{filename}";
 
             var response = await httpClient.GetAsync(url).ConfigureAwait(false);
 

@@ -6,6 +6,7 @@ using Alvedor.bnNETServiceBasics.IniReader;
 using Alvedor.bnNETServiceBasics.Settings.Contracts;
 using Alvedor.ElasticSearch.Library.Model.Dto.Documents;
 using Alvedor.ElasticSearch.Library.Model.Enums;
+using Index = Alvedor.ElasticSearch.Library.Model.Enums.Index;
 using NLog;
 using Quartz;
 using System;
@@ -394,7 +395,7 @@ namespace bnNETElasticSearchManagementService.Services
 
 		public async Task CheckAndUpdateIndexingTargetsInLogGrunddatenAsync()
 		{
-			_logger.LogTrace($"{nameof(ElasticSearchManagementService)}.{nameof(CheckAndUpdateUniqueDbInLogGrunddatenAsync)}()");
+			_logger.LogTrace($"{nameof(ElasticSearchManagementService)}.{nameof(CheckAndUpdateIndexingTargetsInLogGrunddatenAsync)}()");
 
 			var alvedorUserDb = _bnControlIniReader.GetValue("SQLConnect", "ALVEDORUser", string.Empty);
 

@@ -5,6 +5,7 @@ using bnNETElasticSearchManagementService.Services.Contracts;
 using ALVEDOR.Logging;
 using Alvedor.ElasticSearch.Library.Model.Dto.Config;
 using Alvedor.ElasticSearch.Library.Model.Enums;
+using Index = Alvedor.ElasticSearch.Library.Model.Enums.Index;
 using Alvedor.ElasticSearch.Library.Services.Contracts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -7,6 +7,7 @@ using bnNETElasticSearchManagementService.Services.Contracts;
 using Alvedor.bnNETServiceBasics.IniReader;
 using Alvedor.bnNETServiceBasics.Settings.Contracts;
 using Alvedor.ElasticSearch.Library.Model.Enums;
+using Index = Alvedor.ElasticSearch.Library.Model.Enums.Index;
 using ALVEDOR.Logging;
 using Newtonsoft.Json;
 using System;

@@ -60,7 +60,7 @@ namespace bnNETElasticSearchManagementService.Services
             if (string.IsNullOrEmpty(_elasticSearchIndexPath))
                 return (0, 0);
 
-            var driveLetter = _elasticSearchIndexPath.Substring(0, 3);
+            var driveLetter = Path.GetPathRoot(_elasticSearchIndexPath);
             var disk = DriveInfo.GetDrives().FirstOrDefault(d => string.Equals(d.Name, driveLetter, StringComparison.CurrentCultureIgnoreCase));
             if (disk == null)
                 return (0, 0);

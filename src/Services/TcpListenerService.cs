@@ -29,7 +29,7 @@ namespace bnNETElasticSearchManagementService.Services
             _triggerService = triggerService;
             int port = int.Parse(elasticSearchSettings.TriggerListenerPort.Value);
             _tcpListener = new TcpListener(IPAddress.Any, port);
-            _listenerThread = new Thread(new ThreadStart(Listen));
+            _listenerThread = new Thread(new ThreadStart(Listen)) { IsBackground = true };
         }
 
         public void StartListening()
@@ -49,7 +49,7 @@ namespace bnNETElasticSearchManagementService.Services
                 while (true)
                 {
                     var clientHandler = _tcpListener.AcceptTcpClient();
-                    var clientThread = new Thread(new ParameterizedThreadStart(HandleClient));
+                    var clientThread = new Thread(new ParameterizedThreadStart(HandleClient)) { IsBackground = true };
                     clientThread.Start(clientHandler);
                 }
             }

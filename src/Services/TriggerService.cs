@@ -2,6 +2,7 @@ using bnNETElasticSearchManagementService.Model.TcpListener;
 using bnNETElasticSearchManagementService.Services.Contracts;
 using ALVEDOR.Logging;
 using Alvedor.ElasticSearch.Library.Model.Enums;
+using Index = Alvedor.ElasticSearch.Library.Model.Enums.Index;
 using Alvedor.ElasticSearch.Library.Services.Contracts;
 using System;
 using System.Threading.Tasks;
@@ -48,10 +49,10 @@ namespace bnNETElasticSearchManagementService.Services
                     await _logstashPipelineService.RebuildPipelinesAsync(true, "", "", "", "").ConfigureAwait(false);
                     break;
                 case Model.TcpListener.Enums.TriggerType.MandantEntfernt:
-                    string aktivitaetenIndexName = await _indexService.CreateIndexAsync(Index.aktivitaet).ConfigureAwait(false);
-                    string adressenIndexName = await _indexService.CreateIndexAsync(Index.adresse).ConfigureAwait(false);
-                    string artikelIndexName = await _indexService.CreateIndexAsync(Index.artikel).ConfigureAwait(false);
-                    string archivIndexName = await _indexService.CreateIndexAsync(Index.archiv).ConfigureAwait(false);
+                    string aktivitaetenIndexName = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
+                    string adressenIndexName = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
+                    string artikelIndexName = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
+                    string archivIndexName = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
                     await _logstashPipelineService.RebuildPipelinesAsync(true, aktivitaetenIndexName, adressenIndexName, artikelIndexName, archivIndexName).ConfigureAwait(false);
                     break;
                 case Model.TcpListener.Enums.TriggerType.DatenbankPfadGeaendert:
@@ -62,33 +63,33 @@ namespace bnNETElasticSearchManagementService.Services
                     switch (trigger.Payload.DatenbankFamilie)
                     {
                         case "aktivitaetenmanagement":
-                            string indexNameAktivitaeten = await _indexService.CreateIndexAsync(Index.aktivitaet).ConfigureAwait(false);
+                            string indexNameAktivitaeten = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
                             await _logstashPipelineService.RebuildPipelineAktivitaetenAsync(true, indexNameAktivitaeten).ConfigureAwait(false);
                             break;
                         case "adressen":
-                            string indexNameAdressen = await _indexService.CreateIndexAsync(Index.adresse).ConfigureAwait(false);
+                            string indexNameAdressen = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
                             await _logstashPipelineService.RebuildPipelineAdressenAsync(true, indexNameAdressen).ConfigureAwait(false);
                             break;
                         case "referenzdaten":
-                            string indexNameArtikel = await _indexService.CreateIndexAsync(Index.artikel).ConfigureAwait(false);
+                            string indexNameArtikel = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
                             await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexNameArtikel).ConfigureAwait(false);
                             break;
                         case "archivdaten":
-                            string indexNameArchiv = await _indexService.CreateIndexAsync(Index.archiv).ConfigureAwait(false);
+                            string indexNameArchiv = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
                             await _logstashPipelineService.RebuildPipelineArchivAsync(true, indexNameArchiv).ConfigureAwait(false);
                             break;
                     }
                     break;
                 // The artikel index is recreated here, the same as for ArtikeldatenbankGeaendert.
                 case Model.TcpListener.Enums.TriggerType.DatacverGeaendert:
-                    string indexName = await _indexService.CreateIndexAsync(Index.artikel).ConfigureAwait(false);
+                    string indexName = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
                     await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexName).ConfigureAwait(false);
                     break;
                 case Model.TcpListener.Enums.TriggerType.ArtikeldatenbankHinzugefuegt:
                     await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
                     break;
                 case Model.TcpListener.Enums.TriggerType.ArtikeldatenbankGeaendert:
-                    string indexNameArtikelDbGeaendert = await _indexService.CreateIndexAsync(Index.artikel).ConfigureAwait(false);
+                    string indexNameArtikelDbGeaendert = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
                     await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexNameArtikelDbGeaendert).ConfigureAwait(false);
                     break;
                 case Model.TcpListener.Enums.TriggerType.ArtikeldatenbankEntfernt:
@@ -118,27 +119,27 @@ namespace bnNETElasticSearchManagementService.Services
                     Index? idx = trigger.Payload?.Index;
                     switch (idx)
                     {
-                        case Index.aktivitaet:
-                            string indexNameAktivitaeten = await _indexService.CreateIndexAsync(Index.aktivitaet).ConfigureAwait(false);
+                        case Index.Aktivitaeten:
+                            string indexNameAktivitaeten = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
                             await _logstashPipelineService.RebuildPipelineAktivitaetenAsync(true, indexNameAktivitaeten).ConfigureAwait(false);
                             break;
-                        case Index.adresse:
-                            string indexNameAdressen = await _indexService.CreateIndexAsync(Index.adresse).ConfigureAwait(false);
+                        case Index.Adressen:
+                            string indexNameAdressen = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
                             await _logstashPipelineService.RebuildPipelineAdressenAsync(true, indexNameAdressen).ConfigureAwait(false);
                             break;
-                        case Index.artikel:
-                            string indexNameArtikel = await _indexService.CreateIndexAsync(Index.artikel).ConfigureAwait(false);
+                        case Index.Artikel:
+                            string indexNameArtikel = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
                             await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexNameArtikel).ConfigureAwait(false);
                             break;
-                        case Index.archiv:
-                            string indexNameArchiv = await _indexService.CreateIndexAsync(Index.archiv).ConfigureAwait(false);
+                        case Index.Archiv:
+                            string indexNameArchiv = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
                             await _logstashPipelineService.RebuildPipelineArchivAsync(true, indexNameArchiv).ConfigureAwait(false);
                             break;
                         default:
-                            string aktivitaetenIxName = await _indexService.CreateIndexAsync(Index.aktivitaet).ConfigureAwait(false);
-                            string adressenIxName = await _indexService.CreateIndexAsync(Index.adresse).ConfigureAwait(false);
-                            string artikelIxName = await _indexService.CreateIndexAsync(Index.artikel).ConfigureAwait(false);
-                            string archivIxName = await _indexService.CreateIndexAsync(Index.archiv).ConfigureAwait(false);
+                            string aktivitaetenIxName = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
+                            string adressenIxName = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
+                            string artikelIxName = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
+                            string archivIxName = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
                             await _logstashPipelineService.RebuildPipelinesAsync(true, aktivitaetenIxName, adressenIxName, artikelIxName, archivIxName).ConfigureAwait(false);
                             break;
                     }

@@ -1,0 +1,1 @@
+Stand-in for the Kibana distribution: the program that the kibana service runs.

@@ -1,0 +1,1 @@
+Stand-in for the Logstash distribution: the program that the logstash service runs.

@@ -1,0 +1,1 @@
+SELECT * FROM Adressen WHERE editdate > :sql_last_value

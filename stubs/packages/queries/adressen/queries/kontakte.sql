@@ -1,0 +1,1 @@
+SELECT * FROM Kontakte WHERE editdate > :sql_last_value

@@ -1,0 +1,1 @@
+SELECT *, 'adressen' AS bereich FROM Adressen

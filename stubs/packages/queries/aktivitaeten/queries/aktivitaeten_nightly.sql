@@ -1,0 +1,1 @@
+SELECT *, 'aktivitaeten' AS bereich FROM Aktivitaeten

@@ -1,0 +1,1 @@
+SELECT * FROM ArchivFiles WHERE editdate > :sql_last_value

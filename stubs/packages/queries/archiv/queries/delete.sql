@@ -1,0 +1,1 @@
+SELECT * FROM ArchivDeleted WHERE editdate > :sql_last_value

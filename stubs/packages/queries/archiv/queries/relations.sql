@@ -1,0 +1,1 @@
+SELECT * FROM ArchivRelations WHERE editdate > :sql_last_value

@@ -1,0 +1,1 @@
+SELECT * FROM ARTSATZA WHERE editdate > :sql_last_value

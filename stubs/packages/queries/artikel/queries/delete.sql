@@ -1,0 +1,1 @@
+SELECT * FROM artikel_deleted WHERE Loeschdatum > :sql_last_value

@@ -1,0 +1,1 @@
+SELECT * FROM Referenzen WHERE editdate > :sql_last_value

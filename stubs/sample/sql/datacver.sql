@@ -1,0 +1,4 @@
+-- Sample seed for the SQL Server stand-in: the article database and its catalogues.
+CREATE TABLE KATALOG (Pfad1 NVARCHAR(255), KatZ1 NVARCHAR(50), KatZ2 NVARCHAR(50), KatZ3 NVARCHAR(50), KatZ4 NVARCHAR(50), KatZ5 NVARCHAR(50),
+                      KatZ6 NVARCHAR(50), KatZ7 NVARCHAR(50), KatZ8 NVARCHAR(50), KatZ9 NVARCHAR(50), KatZ10 NVARCHAR(50));
+INSERT INTO KATALOG (Pfad1, KatZ1, KatZ3) VALUES ('SQL:=|127.0.0.1,14330|BNWINA|S', 'DATANORM', 'IDS');
