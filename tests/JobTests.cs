@@ -26,8 +26,9 @@ namespace Tests
             File.Delete(Path.Combine(site.BnWin, "AddOn", "ElasticSearchDeploymentConfig.json"));
             await site.Resolve<ElasticSearchPeriodicManagementJob>().Execute(null);
 
-            using var client = new TcpClient();
-            Assert.True(SpinWait.SpinUntil(() => { try { client.Connect("127.0.0.1", int.Parse(site.TriggerPort)); return true; } catch (SocketException) { return false; } }, 5000));
+            TcpClient client = null;
+            Assert.True(SpinWait.SpinUntil(() => { try { client = new TcpClient("127.0.0.1", int.Parse(site.TriggerPort)); return true; } catch (SocketException) { return false; } }, 5000));
+            using var connection = client;
             client.GetStream().Write(Encoding.UTF8.GetBytes("{\"TriggerType\":\"ArtikeldatenbankGeaendert\"}"));
             var answer = JObject.Parse(new StreamReader(client.GetStream()).ReadToEnd());
 
