@@ -10,11 +10,8 @@ namespace ALVEDOR.Logging
     public interface ILogger
     {
         void LogTrace(string message, params object[] args);
-        void LogTrace(Exception exception, string message, params object[] args);
         void LogDebug(string message, params object[] args);
-        void LogDebug(Exception exception, string message, params object[] args);
         void LogInfo(string message, params object[] args);
-        void LogInfo(Exception exception, string message, params object[] args);
         void LogWarning(string message, params object[] args);
         void LogWarning(Exception exception, string message, params object[] args);
         void LogError(string message, params object[] args);
@@ -48,11 +45,8 @@ namespace ALVEDOR.Logging
         }
 
         public void LogTrace(string message, params object[] args) => Log(LogLevel.Trace, null, message, args);
-        public void LogTrace(Exception exception, string message, params object[] args) => Log(LogLevel.Trace, exception, message, args);
         public void LogDebug(string message, params object[] args) => Log(LogLevel.Debug, null, message, args);
-        public void LogDebug(Exception exception, string message, params object[] args) => Log(LogLevel.Debug, exception, message, args);
         public void LogInfo(string message, params object[] args) => Log(LogLevel.Info, null, message, args);
-        public void LogInfo(Exception exception, string message, params object[] args) => Log(LogLevel.Info, exception, message, args);
         public void LogWarning(string message, params object[] args) => Log(LogLevel.Warn, null, message, args);
         public void LogWarning(Exception exception, string message, params object[] args) => Log(LogLevel.Warn, exception, message, args);
         public void LogError(string message, params object[] args) => Log(LogLevel.Error, null, message, args);

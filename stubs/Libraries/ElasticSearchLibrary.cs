@@ -93,7 +93,7 @@ namespace Alvedor.ElasticSearch.Library.Services
         public static Cluster Get(string host, string port) => Clusters.GetOrAdd(host + ":" + port, _ => new Cluster());
 
         public Dictionary<Index, List<StoredIndex>> Indices { get; } = Enum.GetValues<Index>().ToDictionary(i => i, _ => new List<StoredIndex>());
-        public Dictionary<Index, int> Counters { get; } = new Dictionary<Index, int>();
+        internal Dictionary<Index, int> Counters { get; } = new Dictionary<Index, int>();
         public Dictionary<Index, StoredIndex> Aliases { get; } = new Dictionary<Index, StoredIndex>();
         public Dictionary<Index, string> Templates { get; } = new Dictionary<Index, string>();
         public Dictionary<string, string> Passwords { get; } = new Dictionary<string, string>();
