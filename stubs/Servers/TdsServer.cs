@@ -62,7 +62,7 @@ namespace Servers
                                 WriteLoginAck(w, database);
                                 break;
                             case 0x01:
-                                Execute(db, Encoding.Unicode.GetString(payload, AllHeadersLength(payload), payload.Length - AllHeadersLength(payload)), new List<SqliteParameter>(), w);
+                                Execute(db, Encoding.Unicode.GetString(payload.AsSpan(AllHeadersLength(payload))), new List<SqliteParameter>(), w);
                                 break;
                             case 0x03:
                                 var (sql, parameters) = ReadRpc(payload);
