@@ -26,16 +26,28 @@ namespace Tests
             File.Delete(Path.Combine(site.BnWin, "AddOn", "ElasticSearchDeploymentConfig.json"));
             await site.Resolve<ElasticSearchPeriodicManagementJob>().Execute(null);
 
-            TcpClient client = null;
-            Assert.True(SpinWait.SpinUntil(() => { try { client = new TcpClient("127.0.0.1", int.Parse(site.TriggerPort)); return true; } catch (SocketException) { return false; } }, 5000));
-            using var connection = client;
-            client.GetStream().Write(Encoding.UTF8.GetBytes("{\"TriggerType\":\"ArtikeldatenbankGeaendert\"}"));
-            var answer = JObject.Parse(new StreamReader(client.GetStream()).ReadToEnd());
+            JObject Send(string trigger)
+            {
+                TcpClient client = null;
+                Assert.True(SpinWait.SpinUntil(() => { try { client = new TcpClient("127.0.0.1", int.Parse(site.TriggerPort)); return true; } catch (SocketException) { return false; } }, 5000));
+                using var connection = client;
+                client.GetStream().Write(Encoding.UTF8.GetBytes(trigger));
+                return JObject.Parse(new StreamReader(client.GetStream()).ReadToEnd());
+            }
+
+            // A trigger longer than one read is read whole, and the answer follows the work.
+            var answer = Send("{\"TriggerType\":\"ArtikeldatenbankGeaendert\",\"Payload\":{\"Content\":\"" + new string('x', 1100) + "\"}}");
 
             Assert.Equal((int)ResponseCode.Success, (int)answer["Code"]);
             var output = Path.Combine(site.EsDir, "logstash", "pipelines", "artikel", "add", "output.conf");
-            Assert.True(SpinWait.SpinUntil(() => site.ServiceState("logstash") == "Running" && File.Exists(output) && File.ReadAllText(output).Contains("index => \"artikel_1\""), 20000));
+            Assert.Equal("Running", site.ServiceState("logstash"));
+            Assert.Contains("index => \"artikel_1\"", File.ReadAllText(output));
             Assert.Equal("artikel_1", Assert.Single(site.Cluster.Indices[Alvedor.ElasticSearch.Library.Model.Enums.Index.Artikel]).Name);
+
+            // A malformed or unknown trigger is answered as an error, and the listener goes on.
+            Assert.Equal((int)ResponseCode.Error, (int)Send("{\"TriggerType\":\"Unbekannt\"}")["Code"]);
+            Assert.Equal((int)ResponseCode.Error, (int)Send("{\"TriggerType\":99}")["Code"]);
+            Assert.Equal("Running", site.ServiceState("logstash"));
         }
 
         [Fact]
@@ -43,6 +55,7 @@ namespace Tests
         {
             using var site = new Site();
             site.InstallPipelineFiles();
+            site.SetService("logstash", "Running");
             var triggers = site.Resolve<ITriggerService>();
             string Indices() => string.Join(",", site.Cluster.Indices.Values.SelectMany(i => i).Select(i => i.Name));
 
@@ -58,6 +71,7 @@ namespace Tests
             Assert.Contains("index => \"adressen_2\"", site.Read("logstash", "pipelines", "adressen", "add", "output.conf"));
 
             await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => triggers.ProcessTrigger(new DtoTrigger { TriggerType = (TriggerType)99 }));
+            Assert.Equal("Running", site.ServiceState("logstash"));
         }
 
         [Fact]
@@ -90,11 +104,14 @@ namespace Tests
             Assert.Equal("artikel_3", await sql.ReadLogGrunddatenFeldAsync(alvedor, "ElasticIndexTargetArtikel"));
             Assert.Equal("91%", site.Cluster.Watermarks.High);
 
-            // A set ElasticUniqueDbs stays, and the watermarks wait while elasticsearch is stopped.
+            // A set ElasticUniqueDbs stays, the watermarks wait while elasticsearch is stopped,
+            // and logstash with unchanged settings is not restarted.
             await sql.WriteLogGrunddatenFeldAsync(alvedor, "ElasticUniqueDbs", "{}");
             site.Cluster.Watermarks = null;
             site.SetService("elasticsearch", "Stopped");
+            site.SetService("logstash", "Stopped");
             await job.Execute(null);
+            Assert.Equal("Stopped", site.ServiceState("logstash"));
             Assert.Equal("{}", await sql.ReadLogGrunddatenFeldAsync(alvedor, "ElasticUniqueDbs"));
             Assert.Null(site.Cluster.Watermarks);
         }

@@ -66,9 +66,14 @@ namespace Tests
             var zip = Path.Combine(root, "evil.zip");
             using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
                 archive.CreateEntry("../outside.txt");
+            var sibling = Path.Combine(root, "sibling.zip");
+            using (var archive = ZipFile.Open(sibling, ZipArchiveMode.Create))
+                archive.CreateEntry("../target2/outside.txt");
 
             Assert.Throws<IOException>(() => ZipHelper.ExtractToDirectory(zip, Path.Combine(root, "target")));
             Assert.False(File.Exists(Path.Combine(root, "outside.txt")));
+            Assert.Throws<IOException>(() => ZipHelper.ExtractToDirectory(sibling, Path.Combine(root, "target")));
+            Assert.False(File.Exists(Path.Combine(root, "target2", "outside.txt")));
         }
 
         [Fact]

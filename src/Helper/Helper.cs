@@ -216,7 +216,8 @@ namespace bnNETElasticSearchManagementService.Helper
             }
 
             var di = Directory.CreateDirectory(destinationDirectoryName);
-            var destinationDirectoryFullPath = di.FullName;
+            // The separator at the end keeps a sibling folder that begins with the same name outside.
+            var destinationDirectoryFullPath = Path.TrimEndingDirectorySeparator(di.FullName) + Path.DirectorySeparatorChar;
 
             foreach (var file in archive.Entries)
             {

@@ -239,7 +239,7 @@ namespace bnNETElasticSearchManagementService.Services
             if (!File.Exists(nssm))
                 throw new FileNotFoundException("nssm.exe wurde noch nicht korrekt deployed. Bitte kopieren Sie diese manuell und versuchen Sie es erneut.");
 
-            var psi = new ProcessStartInfo(nssm, $"get {serviceName} {propertyName} {newPropertyValue}")
+            var psi = new ProcessStartInfo(nssm, $"get {serviceName} {propertyName}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

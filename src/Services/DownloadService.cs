@@ -40,7 +40,7 @@ namespace bnNETElasticSearchManagementService.Services
 
             var url = !string.IsNullOrEmpty(remotePath) ? $"{_rootUrl}/{remotePath}/{filename}" : $"{_rootUrl}/{filename}";
 
-            var response = await httpClient.GetAsync(url).ConfigureAwait(false);
+            using var response = await httpClient.GetAsync(url).ConfigureAwait(false);
 
             if (!response.IsSuccessStatusCode)
                 throw new InvalidOperationException(response.ReasonPhrase);
@@ -56,7 +56,7 @@ namespace bnNETElasticSearchManagementService.Services
 
             if (response.Content != null)
             {
-                var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+                using var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
                 using var fileStream = new FileStream(fullFilename, FileMode.Create);
                 await stream.CopyToAsync(fileStream).ConfigureAwait(false);
             }

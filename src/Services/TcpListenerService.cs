@@ -5,6 +5,7 @@ using bnNETElasticSearchManagementService.Model.TcpListener.Enums;
 using bnNETElasticSearchManagementService.Services.Contracts;
 using Newtonsoft.Json;
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -19,6 +20,7 @@ namespace bnNETElasticSearchManagementService.Services
         private readonly ITriggerService _triggerService;
         private readonly TcpListener _tcpListener;
         private readonly Thread _listenerThread;
+        private readonly object _triggerLock = new object();
 
         public TcpListenerService(
             ILogger logger,
@@ -64,27 +66,39 @@ namespace bnNETElasticSearchManagementService.Services
 
             using var client = (TcpClient)clientObj;
             var stream = client.GetStream();
-            var buffer = new byte[1024];
-            var bytesRead = stream.Read(buffer, 0, buffer.Length);
-
-            if (bytesRead == 0)
-                return; // No data read
-
-            var json = Encoding.UTF8.GetString(buffer, 0, bytesRead);
-            var trigger = JsonConvert.DeserializeObject<DtoTrigger>(json);
-
-            Task.Factory.StartNew(async () =>
-            {
-                await _triggerService.ProcessTrigger(trigger);
-            });
-
             var responseObj = new DtoTriggerResponse()
             {
                 Code = ResponseCode.Success,
             };
+            try
+            {
+                // Reads one whole JSON object, however long it is and in how many parts it arrives.
+                var trigger = JsonSerializer.CreateDefault().Deserialize<DtoTrigger>(new JsonTextReader(new StreamReader(stream)));
+
+                if (trigger == null)
+                    return; // No data read
+
+                // One trigger at a time, and the answer follows its work.
+                lock (_triggerLock)
+                    _triggerService.ProcessTrigger(trigger).GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, ex.Message);
+                responseObj.Code = ResponseCode.Error;
+                responseObj.Response = ex.Message;
+            }
+
             var responseJson = JsonConvert.SerializeObject(responseObj);
             var responseData = Encoding.UTF8.GetBytes(responseJson);
-            stream.Write(responseData, 0, responseData.Length);
+            try
+            {
+                stream.Write(responseData, 0, responseData.Length);
+            }
+            catch (IOException ex)
+            {
+                _logger.LogError(ex, ex.Message);
+            }
 
             client.Close();
         }

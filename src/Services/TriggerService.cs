@@ -40,118 +40,122 @@ namespace bnNETElasticSearchManagementService.Services
             // configuration is being replaced.
             _deploymentService.TryStopService("logstash");
 
-            switch (trigger.TriggerType)
+            try
             {
-                case Model.TcpListener.Enums.TriggerType.MandantHinzugefuegt:
-                    // A new tenant only rebuilds all pipelines, with empty index names and no new
-                    // indexes. A removed tenant below recreates all four indexes so that data from
-                    // the removed tenant is not kept.
-                    await _logstashPipelineService.RebuildPipelinesAsync(true, "", "", "", "").ConfigureAwait(false);
-                    break;
-                case Model.TcpListener.Enums.TriggerType.MandantEntfernt:
-                    string aktivitaetenIndexName = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
-                    string adressenIndexName = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
-                    string artikelIndexName = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
-                    string archivIndexName = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
-                    await _logstashPipelineService.RebuildPipelinesAsync(true, aktivitaetenIndexName, adressenIndexName, artikelIndexName, archivIndexName).ConfigureAwait(false);
-                    break;
-                case Model.TcpListener.Enums.TriggerType.DatenbankPfadGeaendert:
-                    // Only these four family names are handled. Any other DatenbankFamilie matches
-                    // no case, so nothing is rebuilt, although Logstash is still stopped and
-                    // started again. This path reads Payload without a null check, unlike the
-                    // manual rebuild path.
-                    switch (trigger.Payload.DatenbankFamilie)
-                    {
-                        case "aktivitaetenmanagement":
-                            string indexNameAktivitaeten = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
-                            await _logstashPipelineService.RebuildPipelineAktivitaetenAsync(true, indexNameAktivitaeten).ConfigureAwait(false);
-                            break;
-                        case "adressen":
-                            string indexNameAdressen = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
-                            await _logstashPipelineService.RebuildPipelineAdressenAsync(true, indexNameAdressen).ConfigureAwait(false);
-                            break;
-                        case "referenzdaten":
-                            string indexNameArtikel = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
-                            await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexNameArtikel).ConfigureAwait(false);
-                            break;
-                        case "archivdaten":
-                            string indexNameArchiv = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
-                            await _logstashPipelineService.RebuildPipelineArchivAsync(true, indexNameArchiv).ConfigureAwait(false);
-                            break;
-                    }
-                    break;
-                // The artikel index is recreated here, the same as for ArtikeldatenbankGeaendert.
-                case Model.TcpListener.Enums.TriggerType.DatacverGeaendert:
-                    string indexName = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
-                    await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexName).ConfigureAwait(false);
-                    break;
-                case Model.TcpListener.Enums.TriggerType.ArtikeldatenbankHinzugefuegt:
-                    await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
-                    break;
-                case Model.TcpListener.Enums.TriggerType.ArtikeldatenbankGeaendert:
-                    string indexNameArtikelDbGeaendert = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
-                    await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexNameArtikelDbGeaendert).ConfigureAwait(false);
-                    break;
-                case Model.TcpListener.Enums.TriggerType.ArtikeldatenbankEntfernt:
-                    await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
-                    break;
-                // Archive and catalogue add or remove events only rebuild the pipeline, with an
-                // empty index name, so the existing index is kept.
-                case Model.TcpListener.Enums.TriggerType.ArchivdatenbankHinzugefuegt:
-                case Model.TcpListener.Enums.TriggerType.ArchivdatenbankAngehaengt:
-                    await _logstashPipelineService.RebuildPipelineArchivAsync(true, "").ConfigureAwait(false);
-                    break;
-                case Model.TcpListener.Enums.TriggerType.ArchivdatenbankGetrennt:
-                    await _logstashPipelineService.RebuildPipelineArchivAsync(true, "").ConfigureAwait(false);
-                    break;
-                case Model.TcpListener.Enums.TriggerType.ArchivdatenbankEntfernt:
-                    await _logstashPipelineService.RebuildPipelineArchivAsync(true, "").ConfigureAwait(false);
-                    break;
-                case Model.TcpListener.Enums.TriggerType.KatalogHinzugefuegt:
-                    await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
-                    break;
-                case Model.TcpListener.Enums.TriggerType.KatalogEntfernt:
-                    await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
-                    break;
-                case Model.TcpListener.Enums.TriggerType.ManuellerIndexNeuaufbau:
-                    // A missing Payload or Index becomes null, which falls to the default branch
-                    // and rebuilds all four indexes.
-                    Index? idx = trigger.Payload?.Index;
-                    switch (idx)
-                    {
-                        case Index.Aktivitaeten:
-                            string indexNameAktivitaeten = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
-                            await _logstashPipelineService.RebuildPipelineAktivitaetenAsync(true, indexNameAktivitaeten).ConfigureAwait(false);
-                            break;
-                        case Index.Adressen:
-                            string indexNameAdressen = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
-                            await _logstashPipelineService.RebuildPipelineAdressenAsync(true, indexNameAdressen).ConfigureAwait(false);
-                            break;
-                        case Index.Artikel:
-                            string indexNameArtikel = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
-                            await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexNameArtikel).ConfigureAwait(false);
-                            break;
-                        case Index.Archiv:
-                            string indexNameArchiv = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
-                            await _logstashPipelineService.RebuildPipelineArchivAsync(true, indexNameArchiv).ConfigureAwait(false);
-                            break;
-                        default:
-                            string aktivitaetenIxName = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
-                            string adressenIxName = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
-                            string artikelIxName = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
-                            string archivIxName = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
-                            await _logstashPipelineService.RebuildPipelinesAsync(true, aktivitaetenIxName, adressenIxName, artikelIxName, archivIxName).ConfigureAwait(false);
-                            break;
-                    }
-                    break;
-                default:
-                    // This throw happens after Logstash was stopped and before the restart below.
-                    // An exception from any of the awaited calls above leaves Logstash stopped in
-                    // the same way.
-                    throw new ArgumentOutOfRangeException("trigger", $"Der angegebene TriggerType existiert nicht.");
+                switch (trigger.TriggerType)
+                {
+                    case Model.TcpListener.Enums.TriggerType.MandantHinzugefuegt:
+                        // A new tenant only rebuilds all pipelines, with empty index names and no new
+                        // indexes. A removed tenant below recreates all four indexes so that data from
+                        // the removed tenant is not kept.
+                        await _logstashPipelineService.RebuildPipelinesAsync(true, "", "", "", "").ConfigureAwait(false);
+                        break;
+                    case Model.TcpListener.Enums.TriggerType.MandantEntfernt:
+                        string aktivitaetenIndexName = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
+                        string adressenIndexName = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
+                        string artikelIndexName = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
+                        string archivIndexName = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
+                        await _logstashPipelineService.RebuildPipelinesAsync(true, aktivitaetenIndexName, adressenIndexName, artikelIndexName, archivIndexName).ConfigureAwait(false);
+                        break;
+                    case Model.TcpListener.Enums.TriggerType.DatenbankPfadGeaendert:
+                        // Only these four family names are handled. Any other DatenbankFamilie matches
+                        // no case, so nothing is rebuilt, although Logstash is still stopped and
+                        // started again. This path reads Payload without a null check, unlike the
+                        // manual rebuild path.
+                        switch (trigger.Payload.DatenbankFamilie)
+                        {
+                            case "aktivitaetenmanagement":
+                                string indexNameAktivitaeten = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
+                                await _logstashPipelineService.RebuildPipelineAktivitaetenAsync(true, indexNameAktivitaeten).ConfigureAwait(false);
+                                break;
+                            case "adressen":
+                                string indexNameAdressen = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
+                                await _logstashPipelineService.RebuildPipelineAdressenAsync(true, indexNameAdressen).ConfigureAwait(false);
+                                break;
+                            case "referenzdaten":
+                                string indexNameArtikel = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
+                                await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexNameArtikel).ConfigureAwait(false);
+                                break;
+                            case "archivdaten":
+                                string indexNameArchiv = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
+                                await _logstashPipelineService.RebuildPipelineArchivAsync(true, indexNameArchiv).ConfigureAwait(false);
+                                break;
+                        }
+                        break;
+                    // The artikel index is recreated here, the same as for ArtikeldatenbankGeaendert.
+                    case Model.TcpListener.Enums.TriggerType.DatacverGeaendert:
+                        string indexName = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
+                        await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexName).ConfigureAwait(false);
+                        break;
+                    case Model.TcpListener.Enums.TriggerType.ArtikeldatenbankHinzugefuegt:
+                        await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
+                        break;
+                    case Model.TcpListener.Enums.TriggerType.ArtikeldatenbankGeaendert:
+                        string indexNameArtikelDbGeaendert = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
+                        await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexNameArtikelDbGeaendert).ConfigureAwait(false);
+                        break;
+                    case Model.TcpListener.Enums.TriggerType.ArtikeldatenbankEntfernt:
+                        await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
+                        break;
+                    // Archive and catalogue add or remove events only rebuild the pipeline, with an
+                    // empty index name, so the existing index is kept.
+                    case Model.TcpListener.Enums.TriggerType.ArchivdatenbankHinzugefuegt:
+                    case Model.TcpListener.Enums.TriggerType.ArchivdatenbankAngehaengt:
+                        await _logstashPipelineService.RebuildPipelineArchivAsync(true, "").ConfigureAwait(false);
+                        break;
+                    case Model.TcpListener.Enums.TriggerType.ArchivdatenbankGetrennt:
+                        await _logstashPipelineService.RebuildPipelineArchivAsync(true, "").ConfigureAwait(false);
+                        break;
+                    case Model.TcpListener.Enums.TriggerType.ArchivdatenbankEntfernt:
+                        await _logstashPipelineService.RebuildPipelineArchivAsync(true, "").ConfigureAwait(false);
+                        break;
+                    case Model.TcpListener.Enums.TriggerType.KatalogHinzugefuegt:
+                        await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
+                        break;
+                    case Model.TcpListener.Enums.TriggerType.KatalogEntfernt:
+                        await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
+                        break;
+                    case Model.TcpListener.Enums.TriggerType.ManuellerIndexNeuaufbau:
+                        // A missing Payload or Index becomes null, which falls to the default branch
+                        // and rebuilds all four indexes.
+                        Index? idx = trigger.Payload?.Index;
+                        switch (idx)
+                        {
+                            case Index.Aktivitaeten:
+                                string indexNameAktivitaeten = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
+                                await _logstashPipelineService.RebuildPipelineAktivitaetenAsync(true, indexNameAktivitaeten).ConfigureAwait(false);
+                                break;
+                            case Index.Adressen:
+                                string indexNameAdressen = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
+                                await _logstashPipelineService.RebuildPipelineAdressenAsync(true, indexNameAdressen).ConfigureAwait(false);
+                                break;
+                            case Index.Artikel:
+                                string indexNameArtikel = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
+                                await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexNameArtikel).ConfigureAwait(false);
+                                break;
+                            case Index.Archiv:
+                                string indexNameArchiv = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
+                                await _logstashPipelineService.RebuildPipelineArchivAsync(true, indexNameArchiv).ConfigureAwait(false);
+                                break;
+                            default:
+                                string aktivitaetenIxName = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
+                                string adressenIxName = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
+                                string artikelIxName = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
+                                string archivIxName = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
+                                await _logstashPipelineService.RebuildPipelinesAsync(true, aktivitaetenIxName, adressenIxName, artikelIxName, archivIxName).ConfigureAwait(false);
+                                break;
+                        }
+                        break;
+                    default:
+                        // Logstash was stopped already; the finally block below starts it again, as it
+                        // does after an exception from any of the awaited calls above.
+                        throw new ArgumentOutOfRangeException("trigger", $"Der angegebene TriggerType existiert nicht.");
+                }
             }
-
-            _deploymentService.TryStartService("logstash");
+            finally
+            {
+                _deploymentService.TryStartService("logstash");
+            }
         }
     }
 }
