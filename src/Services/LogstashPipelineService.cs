@@ -18,7 +18,7 @@ using System.Threading.Tasks;
 
 namespace bnNETElasticSearchManagementService.Services
 {
-    internal class LogstashPipelineService : Contracts.ILogstashPipelineService
+    internal class LogstashPipelineService : ILogstashPipelineService
     {
         private const string IntegratedSecurityOn = "integratedSecurity=true;";
         private const string SqlServerConnectionStringDatabasePattern = "jdbc:sqlserver://{0};databasename={1};trustServerCertificate=true;{2}";
@@ -110,7 +110,7 @@ namespace bnNETElasticSearchManagementService.Services
             // A blank setting falls back to the default cron pattern. Every default runs only
             // between 06 and 19 o'clock.
             _aktivitaetenSchedulerPattern = string.IsNullOrWhiteSpace(elasticSearchSettings.SchedulerAktivitaeten.Value) ? DefaultSchedulerAktivitaeten : elasticSearchSettings.SchedulerAktivitaeten.Value;
-            _adressenSchedulerPattern = string.IsNullOrWhiteSpace(elasticSearchSettings.SchedulerAdresssen.Value) ? DefaultSchedulerAdressen : elasticSearchSettings.SchedulerAdresssen.Value;
+            _adressenSchedulerPattern = string.IsNullOrWhiteSpace(elasticSearchSettings.SchedulerAdressen.Value) ? DefaultSchedulerAdressen : elasticSearchSettings.SchedulerAdressen.Value;
             _archivSchedulerPattern = string.IsNullOrWhiteSpace(elasticSearchSettings.SchedulerArchiv.Value) ? DefaultSchedulerArchiv : elasticSearchSettings.SchedulerArchiv.Value;
             _artikelSchedulerPattern = string.IsNullOrWhiteSpace(elasticSearchSettings.SchedulerArtikel.Value) ? DefaultSchedulerArtikel : elasticSearchSettings.SchedulerArtikel.Value;
         }
@@ -143,27 +143,27 @@ namespace bnNETElasticSearchManagementService.Services
             await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetArtikel", string.IsNullOrEmpty(artikelIndexName) ? "artikel" : artikelIndexName).ConfigureAwait(false);
             await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetArchiv", string.IsNullOrEmpty(archivIndexName) ? "archiv" : archivIndexName).ConfigureAwait(false);
 
-            PutPipelineAsync(_aktivitaetenAddPath, "aktivitaeten", "add", uniqueDbs,
-                             AktivitaetenAddPiplineWriter,
+            PutPipeline(_aktivitaetenAddPath, "aktivitaeten", "add", uniqueDbs,
+                             AktivitaetenAddPipelineWriter,
                              AktivitaetenAddInputWriter,
                              AktivitaetenAddMandantenFilterWriter,
                              AktivitaetenAddOutputWriter,
                              scheduler, aktivitaetenIndexName);
             // Nightly delete pipelines are copied from templates, not generated per database. The
             // directory is recreated on each call.
-            PutNightlyDeletePipeline(Path.Combine(_aktivitaetenDeletePath), "aktivitaeten");
+            PutNightlyDeletePipeline(_aktivitaetenDeletePath, "aktivitaeten");
 
-            PutPipelineAsync(_adressenAddPath, "adressen", "add", uniqueDbs,
-                             AdressenAddPiplineWriter,
+            PutPipeline(_adressenAddPath, "adressen", "add", uniqueDbs,
+                             AdressenAddPipelineWriter,
                              AdressenAddInputWriter,
                              AdressenAddMandantenFilterWriter,
                              AdressenAddOutputWriter,
                              scheduler, adressenIndexName);
             
-            PutNightlyDeletePipeline(Path.Combine(_adressenDeletePath), "adressen");
+            PutNightlyDeletePipeline(_adressenDeletePath, "adressen");
 
-            PutPipelineAsync(_artikelAddPath, "artikel", "add", uniqueDbs,
-                             ArtikelAddPiplineWriter,
+            PutPipeline(_artikelAddPath, "artikel", "add", uniqueDbs,
+                             ArtikelAddPipelineWriter,
                              ArtikelAddInputWriter,
                              ArtikelAddMandantenFilterWriter,
                              ArtikelAddOutputWriter,
@@ -171,23 +171,23 @@ namespace bnNETElasticSearchManagementService.Services
 
             // Delete inputs always get their own fixed schedule, whatever the scheduler argument
             // is.
-            PutPipelineAsync(_artikelDeletePath, "artikel", "delete", uniqueDbs,
-                             ArtikelDeletePiplineWriter,
+            PutPipeline(_artikelDeletePath, "artikel", "delete", uniqueDbs,
+                             ArtikelDeletePipelineWriter,
                              ArtikelDeleteInputWriter,
                              ArtikelDeleteMandantenFilterWriter,
                              ArtikelDeleteOutputWriter,
                              true, artikelIndexName);
             
-            PutPipelineAsync(_archivAddPath, "archiv", "add", uniqueDbs,
-                             ArchivAddPiplineWriter,
+            PutPipeline(_archivAddPath, "archiv", "add", uniqueDbs,
+                             ArchivAddPipelineWriter,
                              ArchivAddInputWriter,
                              ArchivAddMandantenFilterWriter,
                              ArchivAddOutputWriter,
                              scheduler, archivIndexName);
             
             // The archiv delete pipeline has no tenant filter, so its delegate is null.
-            PutPipelineAsync(_archivDeletePath, "archiv", "delete", uniqueDbs,
-                             ArchivDeletePiplineWriter,
+            PutPipeline(_archivDeletePath, "archiv", "delete", uniqueDbs,
+                             ArchivDeletePipelineWriter,
                              ArchivDeleteInputWriter,
                              null,
                              ArchivDeleteOutputWriter,
@@ -204,13 +204,13 @@ namespace bnNETElasticSearchManagementService.Services
             await WriteUniqueDbsToLogGrunddaten(uniqueDbs).ConfigureAwait(false);
             await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetAktivitaeten", string.IsNullOrEmpty(indexName) ? "aktivitaeten" : indexName).ConfigureAwait(false);
 
-            PutPipelineAsync(_aktivitaetenAddPath, "aktivitaeten", "add", uniqueDbs,
-                             AktivitaetenAddPiplineWriter,
+            PutPipeline(_aktivitaetenAddPath, "aktivitaeten", "add", uniqueDbs,
+                             AktivitaetenAddPipelineWriter,
                              AktivitaetenAddInputWriter,
                              AktivitaetenAddMandantenFilterWriter,
                              AktivitaetenAddOutputWriter,
                              scheduler, indexName);
-            PutNightlyDeletePipeline(Path.Combine(_aktivitaetenDeletePath), "aktivitaeten");
+            PutNightlyDeletePipeline(_aktivitaetenDeletePath, "aktivitaeten");
         }
 
         public async Task RebuildPipelineAdressenAsync(bool scheduler = true, string indexName = "") {
@@ -223,14 +223,14 @@ namespace bnNETElasticSearchManagementService.Services
             await WriteUniqueDbsToLogGrunddaten(uniqueDbs).ConfigureAwait(false);
             await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetAdressen", string.IsNullOrEmpty(indexName) ? "adressen" : indexName).ConfigureAwait(false);
 
-            PutPipelineAsync(_adressenAddPath, "adressen", "add", uniqueDbs,
-                             AdressenAddPiplineWriter,
+            PutPipeline(_adressenAddPath, "adressen", "add", uniqueDbs,
+                             AdressenAddPipelineWriter,
                              AdressenAddInputWriter,
                              AdressenAddMandantenFilterWriter,
                              AdressenAddOutputWriter,
                              scheduler, indexName);
 
-            PutNightlyDeletePipeline(Path.Combine(_adressenDeletePath), "adressen");
+            PutNightlyDeletePipeline(_adressenDeletePath, "adressen");
         }
 
         public async Task RebuildPipelineArtikelAsync(bool scheduler = true, string indexName = "") {
@@ -243,15 +243,15 @@ namespace bnNETElasticSearchManagementService.Services
             await WriteUniqueDbsToLogGrunddaten(uniqueDbs).ConfigureAwait(false);
             await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetArtikel", string.IsNullOrEmpty(indexName) ? "artikel" : indexName).ConfigureAwait(false);
 
-            PutPipelineAsync(_artikelAddPath, "artikel", "add", uniqueDbs,
-                             ArtikelAddPiplineWriter,
+            PutPipeline(_artikelAddPath, "artikel", "add", uniqueDbs,
+                             ArtikelAddPipelineWriter,
                              ArtikelAddInputWriter,
                              ArtikelAddMandantenFilterWriter,
                              ArtikelAddOutputWriter,
                              scheduler, indexName);
 
-            PutPipelineAsync(_artikelDeletePath, "artikel", "delete", uniqueDbs,
-                             ArtikelDeletePiplineWriter,
+            PutPipeline(_artikelDeletePath, "artikel", "delete", uniqueDbs,
+                             ArtikelDeletePipelineWriter,
                              ArtikelDeleteInputWriter,
                              ArtikelDeleteMandantenFilterWriter,
                              ArtikelDeleteOutputWriter,
@@ -268,15 +268,15 @@ namespace bnNETElasticSearchManagementService.Services
             await WriteUniqueDbsToLogGrunddaten(uniqueDbs).ConfigureAwait(false);
             await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetArchiv", string.IsNullOrEmpty(indexName) ? "archiv" : indexName).ConfigureAwait(false);
 
-            PutPipelineAsync(_archivAddPath, "archiv", "add", uniqueDbs,
-                             ArchivAddPiplineWriter,
+            PutPipeline(_archivAddPath, "archiv", "add", uniqueDbs,
+                             ArchivAddPipelineWriter,
                              ArchivAddInputWriter,
                              ArchivAddMandantenFilterWriter,
                              ArchivAddOutputWriter,
                              scheduler, indexName);
 
-            PutPipelineAsync(_archivDeletePath, "archiv", "delete", uniqueDbs,
-                             ArchivDeletePiplineWriter,
+            PutPipeline(_archivDeletePath, "archiv", "delete", uniqueDbs,
+                             ArchivDeletePipelineWriter,
                              ArchivDeleteInputWriter,
                              null,
                              ArchivDeleteOutputWriter,
@@ -287,10 +287,10 @@ namespace bnNETElasticSearchManagementService.Services
             _logger.LogTrace($"{nameof(LogstashPipelineService)}.{nameof(FillAndCopyStaticPipelineTemplates)}()");
 
             // copy static aktivitaeten templates
-            PutNightlyDeletePipeline(Path.Combine(_aktivitaetenDeletePath), "aktivitaeten");
+            PutNightlyDeletePipeline(_aktivitaetenDeletePath, "aktivitaeten");
             
             // copy static adressen templates
-            PutNightlyDeletePipeline(Path.Combine(_adressenDeletePath), "adressen");
+            PutNightlyDeletePipeline(_adressenDeletePath, "adressen");
         }
 
         /// <summary>
@@ -332,7 +332,7 @@ namespace bnNETElasticSearchManagementService.Services
         /// The doubled backslashes are format output meant to become escaped Windows path
         /// separators inside the YAML string; {0} is the escaped logstash directory.
         /// </summary>
-        private void AktivitaetenAddPiplineWriter() {
+        private void AktivitaetenAddPipelineWriter() {
             StandardPipelineWriter("\r\n- pipeline.id: aktivitaeten_add\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\aktivitaeten\\\\\\\\add\\\\\\\\*.conf\"\r\n");
         }
 
@@ -357,9 +357,9 @@ namespace bnNETElasticSearchManagementService.Services
         }
 
         private void AktivitaetenAddMandantenFilterWriter(string pipelineDirPath, Dictionary<string, IEnumerable<DtoUniqueConnectionString>> uniqueDbs) {
-            var uniqueConnectionStringsAktivitätenmanagement = uniqueDbs.GetByDbGruppe(nameof(UniqueDatabaseGroup.aktivitaetenmanagement));
+            var uniqueConnectionStringsAktivitaetenmanagement = uniqueDbs.GetByDbGruppe(nameof(UniqueDatabaseGroup.aktivitaetenmanagement));
 
-            foreach (var uniqueDbConnectionString in uniqueConnectionStringsAktivitätenmanagement) {
+            foreach (var uniqueDbConnectionString in uniqueConnectionStringsAktivitaetenmanagement) {
                 File.AppendAllText(Path.Combine(pipelineDirPath, "filter.mandanten.conf"),
                     string.Format("\r\n  # Add Mandanten Array\r\n  if [type] == \"{0}\" {{\r\n    ruby {{\r\n      code => 'event.set(\"mandanten\", [{1}])'\r\n    }}\r\n  }}\r\n", uniqueDbConnectionString.AsCleanDbString, BuildArrayString(uniqueDbConnectionString.Mandaten)));
             }
@@ -369,7 +369,7 @@ namespace bnNETElasticSearchManagementService.Services
             StandardOutputWriter(pipelineDirPath, indexName, "\r\n  elasticsearch {{\r\n    hosts => [ \"http://localhost:{3}\" ]\r\n    index => \"{2}\"\r\n    document_id => \"%{{type}}_%{{aktivitaetenid}}\"\r\n    action => \"update\"\r\n    doc_as_upsert => true\r\n    data_stream => \"false\"\r\n    user => \"{0}\"\r\n    password => \"{1}\"\r\n  }}\r\n");
         }
 
-        private void AdressenAddPiplineWriter() {
+        private void AdressenAddPipelineWriter() {
             StandardPipelineWriter("\r\n- pipeline.id: adressen_add\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\adressen\\\\\\\\add\\\\\\\\*.conf\"\r\n");
         }
 
@@ -400,7 +400,7 @@ namespace bnNETElasticSearchManagementService.Services
             StandardOutputWriter(pipelineDirPath, indexName, "\r\n  elasticsearch {{\r\n    hosts => [ \"http://localhost:{3}\" ]\r\n    index => \"{2}\"\r\n    document_id => \"%{{type}}_%{{adrnrges}}\"\r\n    action => \"update\"\r\n    doc_as_upsert => true\r\n    data_stream => \"false\"\r\n    user => \"{0}\"\r\n    password => \"{1}\"\r\n  }}\r\n");
         }
 
-        private void ArtikelAddPiplineWriter() {
+        private void ArtikelAddPipelineWriter() {
             StandardPipelineWriter("\r\n- pipeline.id: artikel_add\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\artikel\\\\\\\\add\\\\\\\\*.conf\"\r\n");
         }
 
@@ -482,7 +482,7 @@ namespace bnNETElasticSearchManagementService.Services
             StandardOutputWriter(pipelineDirPath, indexName, "\r\n  elasticsearch {{\r\n    hosts => [ \"http://localhost:{3}\" ]\r\n    index => \"{2}\"\r\n    document_id => \"%{{type}}_%{{schluessel}}\"\r\n    action => \"update\"\r\n    doc_as_upsert => true\r\n    data_stream => \"false\"\r\n    user => \"{0}\"\r\n    password => \"{1}\"\r\n  }}\r\n");
         }
 
-        private void ArtikelDeletePiplineWriter() {
+        private void ArtikelDeletePipelineWriter() {
             StandardPipelineWriter("\r\n- pipeline.id: artikel_delete\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\artikel\\\\\\\\delete\\\\\\\\*.conf\"\r\n");
         }
 
@@ -516,7 +516,7 @@ namespace bnNETElasticSearchManagementService.Services
             StandardOutputWriter(pipelineDirPath, indexName, "\r\n  elasticsearch {{\r\n    hosts => [ \"http://localhost:{3}\" ]\r\n    index => \"{2}\"\r\n    document_id => \"%{{type}}_%{{schluessel}}\"\r\n    action => \"delete\"\r\n    data_stream => \"false\"\r\n    user => \"{0}\"\r\n    password => \"{1}\"\r\n  }}\r\n");
         }
 
-        private void ArchivAddPiplineWriter() {
+        private void ArchivAddPipelineWriter() {
             // The archiv add pipeline alone uses a persisted queue under the configured queue
             // path, capped at 20gb. With drain on, the queue is emptied before shutdown.
             File.AppendAllText(_pipelinesYamlPath, string.Format("\r\n- pipeline.id: archiv_add\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  queue.type: persisted\r\n  queue.max_bytes: 20gb\r\n  queue.page_capacity: 512mb\r\n  queue.drain: true\r\n  path.queue: \"{1}\"\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\archiv\\\\\\\\add\\\\\\\\*.conf\"\r\n", _logstashDirectory.Escape(), _logstashQueuePath.Escape()));
@@ -578,7 +578,7 @@ namespace bnNETElasticSearchManagementService.Services
             StandardOutputWriter(pipelineDirPath, indexName, "\r\n  elasticsearch {{\r\n    hosts => [ \"http://localhost:{3}\" ]\r\n    index => \"{2}\"\r\n    document_id => \"%{{type}}_%{{archivfileid}}\"\r\n    action => \"update\"\r\n    doc_as_upsert => true\r\n    data_stream => \"false\"\r\n    user => \"{0}\"\r\n    password => \"{1}\"\r\n  }}\r\n");
         }
 
-        private void ArchivDeletePiplineWriter() {
+        private void ArchivDeletePipelineWriter() {
             StandardPipelineWriter("\r\n- pipeline.id: archiv_delete\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\archiv\\\\\\\\delete\\\\\\\\*.conf\"\r\n");
         }
 
@@ -606,14 +606,14 @@ namespace bnNETElasticSearchManagementService.Services
                 string.Format(outputConfContents, "elastic", "<ELASTIC_PASSWORD>", indexName, _elasticSearchPort));
         }
 
-        private void PutPipelineAsync(string pipelineDirPath, string index, string type, Dictionary<string, IEnumerable<DtoUniqueConnectionString>> uniqueDbs,
+        private void PutPipeline(string pipelineDirPath, string index, string type, Dictionary<string, IEnumerable<DtoUniqueConnectionString>> uniqueDbs,
                 PipelineCreateDelegate pipelineCreateDelegate,
                 InputDelegate inputDelegate,
                 MandantenFilterDelegate mandantenFilterDelegate,
                 OutputDelegate outputDelegate,
                 bool scheduler = false,
                 string indexName = "") {
-            _logger.LogTrace($"{nameof(LogstashPipelineService)}.{nameof(PutPipelineAsync)}({pipelineDirPath}, {index}, {type}, ..., {scheduler}, {indexName})");
+            _logger.LogTrace($"{nameof(LogstashPipelineService)}.{nameof(PutPipeline)}({pipelineDirPath}, {index}, {type}, ..., {scheduler}, {indexName})");
 
             // checks if should remove last run jdbc for specific index
             bool shouldRemoveRunJdbcFiles = Enum.TryParse(index, true, out Index indexValue) && !string.IsNullOrEmpty(indexName) && !string.Equals(indexName, GetIndexingTarget(indexValue));

@@ -265,10 +265,7 @@ namespace bnNETElasticSearchManagementService.Model.ElasticSearchSettings
         public LogstashProcessorCores LogstashProcessorCores { get; private set; }
         public ElasticSearchProcessorUsage ElasticSearchProcessorUsage { get; private set; }
         public SchedulerAktivitaeten SchedulerAktivitaeten { get; private set; }
-        /// <summary>
-        /// The property name has three s's and is kept as it is because callers bind to it.
-        /// </summary>
-        public SchedulerAdressen SchedulerAdresssen { get; private set;}
+        public SchedulerAdressen SchedulerAdressen { get; private set;}
         public SchedulerArchiv SchedulerArchiv { get; private set; }
         public SchedulerArtikel SchedulerArtikel { get; private set; }
         public AdditionalSettings AdditionalSettings { get; private set; }
@@ -286,7 +283,7 @@ namespace bnNETElasticSearchManagementService.Model.ElasticSearchSettings
             SchedulerAktivitaeten schedulerAktivitaeten,
             SchedulerArchiv schedulerArchiv,
             SchedulerArtikel schedulerArtikel,
-            SchedulerAdressen schedulerAdresssen,
+            SchedulerAdressen schedulerAdressen,
             AdditionalSettings additionalSettings)
         {
             this.ElasticSearchIndexPath = elasticSearchIndexPath;
@@ -302,7 +299,7 @@ namespace bnNETElasticSearchManagementService.Model.ElasticSearchSettings
             this.SchedulerAktivitaeten = schedulerAktivitaeten;
             this.SchedulerArchiv = schedulerArchiv;
             this.SchedulerArtikel = schedulerArtikel;
-            SchedulerAdresssen = schedulerAdresssen;
+            SchedulerAdressen = schedulerAdressen;
             this.AdditionalSettings = additionalSettings;
         }
     }
