@@ -19,8 +19,8 @@ namespace bnNETElasticSearchManagementService.Comparer
         public int GetHashCode(DtoUniqueConnectionString uniqueConnStr)
         {
             var serverHashCode = StringComparer.CurrentCultureIgnoreCase.GetHashCode(uniqueConnStr.SqlServer ?? string.Empty);
-            var dHashCode = StringComparer.CurrentCultureIgnoreCase.GetHashCode(uniqueConnStr.Database ?? string.Empty);
-            return serverHashCode ^ dHashCode;
+            var databaseHashCode = StringComparer.CurrentCultureIgnoreCase.GetHashCode(uniqueConnStr.Database ?? string.Empty);
+            return serverHashCode ^ databaseHashCode;
         }
     }
 }

@@ -55,8 +55,7 @@ namespace bnNETElasticSearchManagementService.Helper
 
         private static string ExtractValue(string line)
         {
-            // Substring(4) strips the four-character "-Xmx" prefix.
-            return string.IsNullOrEmpty(line) ? string.Empty : line.Substring(4).TrimEnd(Array.Empty<char>());
+            return string.IsNullOrEmpty(line) ? string.Empty : line.Substring(XmxParamValue.Length).TrimEnd();
         }
     }
 
@@ -71,18 +70,18 @@ namespace bnNETElasticSearchManagementService.Helper
                 throw new ArgumentNullException(nameof(schedulerPattern), "SchedulerPattern darf nicht null sein.");
             }
 
-            var trimmedPattern = schedulerPattern.Split(' ');
-            var everyMinutes = trimmedPattern.FirstOrDefault();
+            var patternParts = schedulerPattern.Split(' ');
+            var everyMinutes = patternParts.FirstOrDefault();
             var schedulers = Enumerable.Repeat(GenerateScheduler(schedulerPattern), inputCount).ToList();
 
             if (string.IsNullOrEmpty(everyMinutes) ||
-                trimmedPattern.Length < 2 ||
+                patternParts.Length < 2 ||
                 !everyMinutes.Contains("/"))
             {
                 return schedulers;
             }
 
-            var lastPart = string.Join(" ", trimmedPattern.Skip(1));
+            var lastPart = string.Join(" ", patternParts.Skip(1));
             var divider = everyMinutes.Split('/').Last();
             if (!int.TryParse(divider, out var everyMinuteCount)) return schedulers;
 
@@ -141,7 +140,7 @@ namespace bnNETElasticSearchManagementService.Helper
         /// and password at 4 and 5. With fewer than 6 parts the admin defaults are used. Fewer than
         /// 3 parts throws IndexOutOfRange.
         /// </summary>
-        private static (string sqlServer, string database, string user, string password, bool isIntegratedSecutiry)
+        private static (string sqlServer, string database, string user, string password, bool isIntegratedSecurity)
             GetSqlConnectionParams(string alvedorConnectionString)
         {
             var splitted = alvedorConnectionString.Split('|');
@@ -162,14 +161,14 @@ namespace bnNETElasticSearchManagementService.Helper
             }
 
             // Integrated security applies only when both user and password are empty.
-            bool isIntegratedSecutiry = string.IsNullOrEmpty(user) && string.IsNullOrEmpty(password);
-            return (sqlServer, database, user, password, isIntegratedSecutiry);
+            bool isIntegratedSecurity = string.IsNullOrEmpty(user) && string.IsNullOrEmpty(password);
+            return (sqlServer, database, user, password, isIntegratedSecurity);
         }
 
         internal static string GetSqlConnectionString(string alvedorConnectionString, bool overrideIfNotAdmin = false)
         {
-            var (sqlServer, database, user, password, isIntegratedSecutiry) = GetSqlConnectionParams(alvedorConnectionString);
-            // isIntegratedSecutiry was computed before this override, so integrated security still
+            var (sqlServer, database, user, password, isIntegratedSecurity) = GetSqlConnectionParams(alvedorConnectionString);
+            // isIntegratedSecurity was computed before this override, so integrated security still
             // wins even when overriding.
             if (overrideIfNotAdmin && !string.Equals(user, SqlUserBnwinAdmin, StringComparison.CurrentCultureIgnoreCase))
             {
@@ -177,7 +176,7 @@ namespace bnNETElasticSearchManagementService.Helper
                 password = SqlPasswordBnwinAdmin;
             }
 
-            if (isIntegratedSecutiry)
+            if (isIntegratedSecurity)
             {
                 return $"data source={sqlServer};initial catalog={database};persist security info=True;Integrated Security=SSPI;MultipleActiveResultSets=True";
             }
@@ -191,7 +190,7 @@ namespace bnNETElasticSearchManagementService.Helper
         /// </summary>
         internal static DtoUniqueConnectionString GetUniqueConnectionString(string alvedorConnectionString)
         {
-            var (sqlServer, database, user, password, isIntegratedSecutiry) = GetSqlConnectionParams(alvedorConnectionString);
+            var (sqlServer, database, user, password, isIntegratedSecurity) = GetSqlConnectionParams(alvedorConnectionString);
             return new DtoUniqueConnectionString
             {
                 SqlServer = sqlServer,
@@ -211,7 +210,7 @@ namespace bnNETElasticSearchManagementService.Helper
             {
                 // Without overwrite, the framework extraction throws if a target file already
                 // exists.
-                ZipFileExtensions.ExtractToDirectory(archive, destinationDirectoryName);
+                archive.ExtractToDirectory(destinationDirectoryName);
                 return;
             }
 
@@ -248,7 +247,7 @@ namespace bnNETElasticSearchManagementService.Helper
                     Directory.CreateDirectory(folder);
                 }
 
-                ZipFileExtensions.ExtractToFile(file, completeFileName, true);
+                file.ExtractToFile(completeFileName, true);
             }
         }
     }

@@ -55,13 +55,13 @@ namespace bnNETElasticSearchManagementService.Inftrastructure
             // container's dependencies.
             _sched.JobFactory = _jobFactory;
 
-            IJobDetail job = JobBuilder.Create<ElasticSearchPeriodicManagementJob>().
+            IJobDetail managementJob = JobBuilder.Create<ElasticSearchPeriodicManagementJob>().
                 WithIdentity("ElasticSearchPeriodicManagementJob", _windowsServiceSettings.ServiceName)
                 .Build();
 
             // The first run waits five minutes. With the default of 5 minutes the job then repeats
             // every 300 seconds.
-            ITrigger trigger = TriggerBuilder
+            ITrigger managementTrigger = TriggerBuilder
                 .Create()
                 .StartAt(DateTimeOffset.Now.AddMinutes(5))
                 .WithSimpleSchedule(x => x
@@ -71,15 +71,15 @@ namespace bnNETElasticSearchManagementService.Inftrastructure
                     .RepeatForever())
                 .Build();
 
-            _sched.ScheduleJob(job, trigger);
+            _sched.ScheduleJob(managementJob, managementTrigger);
 
-            IJobDetail job2 = JobBuilder.Create<ElasticSearchOneTimeUpdateSettingsJob>().
+            IJobDetail settingsJob = JobBuilder.Create<ElasticSearchOneTimeUpdateSettingsJob>().
                 WithIdentity("ElasticSearchOneTimeUpdateSettingsJob", _windowsServiceSettings.ServiceName)
                 .Build();
 
             // Fires once, one minute after start. If that moment is missed, FireNow runs it as
             // soon as the scheduler can.
-            ITrigger trigger2 = TriggerBuilder
+            ITrigger settingsTrigger = TriggerBuilder
                 .Create()
                 .StartAt(DateTimeOffset.Now.AddMinutes(1))
                 .WithSimpleSchedule(x => x
@@ -87,14 +87,14 @@ namespace bnNETElasticSearchManagementService.Inftrastructure
                     .WithMisfireHandlingInstructionFireNow())
                 .Build();
 
-            _sched.ScheduleJob(job2, trigger2);
+            _sched.ScheduleJob(settingsJob, settingsTrigger);
 
 
-            IJobDetail job3 = JobBuilder.Create<ElasticSearchPeriodicMonitoringJob>().
+            IJobDetail monitoringJob = JobBuilder.Create<ElasticSearchPeriodicMonitoringJob>().
                 WithIdentity("ElasticSearchPeriodicMonitoringJob", _windowsServiceSettings.ServiceName)
                 .Build();
 
-            ITrigger trigger3 = TriggerBuilder
+            ITrigger monitoringTrigger = TriggerBuilder
                 .Create()
                 .StartAt(DateTimeOffset.Now.AddMinutes(1))
                 .WithSimpleSchedule(x => x
@@ -104,7 +104,7 @@ namespace bnNETElasticSearchManagementService.Inftrastructure
                     .RepeatForever())
                 .Build();
 
-            _sched.ScheduleJob(job3, trigger3);
+            _sched.ScheduleJob(monitoringJob, monitoringTrigger);
 
             // The other schedules are registered before Start, so every job begins together with
             // the scheduler.

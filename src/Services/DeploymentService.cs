@@ -70,7 +70,7 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(DeployConfig)}({pathToUnzip})");
 
-            Extract(pathToUnzip, Path.Combine(_elasticSearchDirectory));
+            Extract(pathToUnzip, _elasticSearchDirectory);
         }
 
         public void DeployLogstashStaticPipelineFiles(string pathToUnzip)
@@ -100,16 +100,16 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(DeployTools)}({pathToUnzip})");
 
-            var temptoolsPath = Path.Combine(Path.GetTempPath(), "Alvedor.ElasticSearch", "tools");
+            var tempToolsPath = Path.Combine(Path.GetTempPath(), "Alvedor.ElasticSearch", "tools");
 
-            Extract(pathToUnzip, temptoolsPath);
+            Extract(pathToUnzip, tempToolsPath);
 
-            DeployJdbcDriver(temptoolsPath);
-            DeployJdbcAuthDll(temptoolsPath);
-            DeployNssm(temptoolsPath, "logstash");
+            DeployJdbcDriver(tempToolsPath);
+            DeployJdbcAuthDll(tempToolsPath);
+            DeployNssm(tempToolsPath, "logstash");
             NssmInstallService("logstash", "SERVICE_DELAYED_AUTO_START", _logstashCpuAffinity);
 
-            DeployNssm(temptoolsPath, "kibana");
+            DeployNssm(tempToolsPath, "kibana");
             NssmInstallService("kibana", "SERVICE_DEMAND_START");
 
         }
@@ -311,8 +311,8 @@ namespace bnNETElasticSearchManagementService.Services
 
             if (!Directory.Exists(targetPath)) Directory.CreateDirectory(targetPath);
 
-            File.Copy(Path.Combine(sourcePath, $@"nssm.exe"),
-                      Path.Combine(targetPath, $@"nssm.exe"),
+            File.Copy(Path.Combine(sourcePath, @"nssm.exe"),
+                      Path.Combine(targetPath, @"nssm.exe"),
                       true);
         }
 
@@ -324,8 +324,8 @@ namespace bnNETElasticSearchManagementService.Services
 
             if (!Directory.Exists(targetPath)) Directory.CreateDirectory(targetPath);
 
-            File.Copy(Path.Combine(sourcePath, $@"mssql-jdbc-12.4.0.jre8.jar"),
-                      Path.Combine(targetPath,$@"mssql-jdbc.jar"),
+            File.Copy(Path.Combine(sourcePath, @"mssql-jdbc-12.4.0.jre8.jar"),
+                      Path.Combine(targetPath,@"mssql-jdbc.jar"),
                       true);
         }
 
@@ -337,8 +337,8 @@ namespace bnNETElasticSearchManagementService.Services
 
             if (!Directory.Exists(targetPath)) Directory.CreateDirectory(targetPath);
 
-            File.Copy(Path.Combine(sourcePath, $@"mssql-jdbc_auth-12.4.0.x64.dll"),
-                      Path.Combine(targetPath, $@"mssql-jdbc_auth-12.4.0.x64.dll"),
+            File.Copy(Path.Combine(sourcePath, @"mssql-jdbc_auth-12.4.0.x64.dll"),
+                      Path.Combine(targetPath, @"mssql-jdbc_auth-12.4.0.x64.dll"),
                       true);
         }
 
@@ -351,7 +351,7 @@ namespace bnNETElasticSearchManagementService.Services
             // "Alte" ElasticSearch Dienstbeschreibung entfernen (wurde nicht von ALVEDOR erzeugt)
             if (!initialDeployment)
             {
-                using var processDel = Process.Start(cmdFile, $@"remove -s elasticsearch");
+                using var processDel = Process.Start(cmdFile, @"remove -s elasticsearch");
                 processDel?.WaitForExit();
             }
 
@@ -362,7 +362,7 @@ namespace bnNETElasticSearchManagementService.Services
                                                EnvironmentVariableTarget.Process);
             Environment.SetEnvironmentVariable(@"ES_START_TYPE", @"auto", EnvironmentVariableTarget.Process);
 
-            using var processInst = Process.Start(cmdFile, $@"install -s");
+            using var processInst = Process.Start(cmdFile, @"install -s");
             processInst?.WaitForExit();
         }
 
@@ -377,27 +377,27 @@ namespace bnNETElasticSearchManagementService.Services
                 throw new FileNotFoundException("nssm.exe wurde noch nicht korrekt deployed. Bitte kopieren Sie diese manuell und versuchen Sie es erneut.");
 
             // Neuen Windows-Dienst für serviceName anlegen
-            using (Process process1 = Process.Start(nssm, $@"install {serviceName} ""{serviceCmd}"""))
+            using (Process installProcess = Process.Start(nssm, $@"install {serviceName} ""{serviceCmd}"""))
             {
-                process1?.WaitForExit();
+                installProcess?.WaitForExit();
 
-                using (Process process2 = Process.Start(nssm, $@"set {serviceName} Start {startType}"))
+                using (Process startTypeProcess = Process.Start(nssm, $@"set {serviceName} Start {startType}"))
                 {
-                    process2?.WaitForExit();
+                    startTypeProcess?.WaitForExit();
 
-                    using (Process process3 = Process.Start(nssm, $@"set {serviceName} DisplayName ""ALVEDOR {serviceName.Capitalize()}"""))
+                    using (Process displayNameProcess = Process.Start(nssm, $@"set {serviceName} DisplayName ""ALVEDOR {serviceName.Capitalize()}"""))
                     {
-                        process3?.WaitForExit();
+                        displayNameProcess?.WaitForExit();
 
-                        using (Process process4 = Process.Start(nssm, $@"set {serviceName} Description ""ALVEDOR {serviceName.Capitalize()} (Bestandteil von ALVEDOR.ElasticSearch)"""))
+                        using (Process descriptionProcess = Process.Start(nssm, $@"set {serviceName} Description ""ALVEDOR {serviceName.Capitalize()} (Bestandteil von ALVEDOR.ElasticSearch)"""))
                         {
-                            process4?.WaitForExit();
+                            descriptionProcess?.WaitForExit();
 
                             if (!string.IsNullOrEmpty(cpuAffinity))
                             {
-                                using (Process process5 = Process.Start(nssm, $@"set {serviceName} AppAffinity {cpuAffinity}"))
+                                using (Process affinityProcess = Process.Start(nssm, $@"set {serviceName} AppAffinity {cpuAffinity}"))
                                 {
-                                    process5?.WaitForExit();
+                                    affinityProcess?.WaitForExit();
                                 }
                             }
                         }
@@ -415,9 +415,9 @@ namespace bnNETElasticSearchManagementService.Services
             if (!File.Exists(nssm))
                 throw new FileNotFoundException("nssm.exe wurde noch nicht korrekt deployed. Bitte kopieren Sie diese manuell und versuchen Sie es erneut.");
 
-            using (Process process2 = Process.Start(nssm, $@"set {serviceName} {propertyName} {value}"))
+            using (Process process = Process.Start(nssm, $@"set {serviceName} {propertyName} {value}"))
             {
-                process2?.WaitForExit();
+                process?.WaitForExit();
             }
         }
 

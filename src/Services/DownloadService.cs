@@ -32,7 +32,7 @@ namespace bnNETElasticSearchManagementService.Services
 
         public async Task<string> DownloadFileAsync(string remotePath, string filename)
         {
-            _logger.LogTrace($"{nameof(DownloadService)}.{nameof(this.DownloadFileAsync)}({filename}, {remotePath})");
+            _logger.LogTrace($"{nameof(DownloadService)}.{nameof(DownloadFileAsync)}({filename}, {remotePath})");
 
             using var httpClient = _httpClientFactory.CreateHttpClient();
 

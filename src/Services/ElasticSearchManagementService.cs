@@ -6,10 +6,14 @@ using Alvedor.bnNETServiceBasics.IniReader;
 using Alvedor.bnNETServiceBasics.Settings.Contracts;
 using Alvedor.ElasticSearch.Library.Model.Dto.Documents;
 using Alvedor.ElasticSearch.Library.Model.Enums;
+using Alvedor.ElasticSearch.Library.Services.Contracts;
 using Index = Alvedor.ElasticSearch.Library.Model.Enums.Index;
+using Newtonsoft.Json;
 using NLog;
 using Quartz;
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ILogger = ALVEDOR.Logging.ILogger;
@@ -37,7 +41,7 @@ namespace bnNETElasticSearchManagementService.Services
 		readonly IElasticSearchService _elasticSearchService;
 		readonly BnControlIniReader _bnControlIniReader;
 		readonly IVersionService _versionService;
-		readonly Alvedor.ElasticSearch.Library.Services.Contracts.IIndexService _indexService;
+		readonly IIndexService _indexService;
 		readonly IMandantenService _mandantenService;
 		readonly string _elasticSearchPort;
 		readonly string _triggerListenerPort;
@@ -57,7 +61,7 @@ namespace bnNETElasticSearchManagementService.Services
 											  IElasticSearchService elasticSearchService,
 											  BnControlIniReader bnContrlIniReader,
 											  IVersionService versionService,
-											  Alvedor.ElasticSearch.Library.Services.Contracts.IIndexService indexService,
+											  IIndexService indexService,
 											  IMandantenService mandantenService,
 											  ElasticSearchSettings elasticSearchSettings,
 											  IBasicServiceSettings basicServiceSettings)
@@ -121,7 +125,7 @@ namespace bnNETElasticSearchManagementService.Services
 				_versionService.SetNewLocalVersion("tools");
 			}
 
-			if (_versionService.VersionChanged("elasticsearch", out var versionElasticsearch, out var initialDeploymentElasticsarch))
+			if (_versionService.VersionChanged("elasticsearch", out var versionElasticsearch, out var initialDeploymentElasticsearch))
 			{
 				_logger.LogDebug($"{nameof(ElasticSearchManagementService)}.{nameof(CheckAsync)}(): Version Change detected for: elasticsearch");
 
@@ -131,9 +135,9 @@ namespace bnNETElasticSearchManagementService.Services
 				// was already installed before.
 				_deploymentService.TryStopService("elasticsearch");
 
-				_deploymentService.DeployElasticSearch(downloadPath, initialDeploymentElasticsarch);
+				_deploymentService.DeployElasticSearch(downloadPath, initialDeploymentElasticsearch);
 
-				if (!initialDeploymentElasticsarch)
+				if (!initialDeploymentElasticsearch)
 					_deploymentService.TryStartService("elasticsearch");
 
 				_versionService.SetNewLocalVersion("elasticsearch");
@@ -171,7 +175,7 @@ namespace bnNETElasticSearchManagementService.Services
 				_versionService.SetNewLocalVersion("kibana");
 			}
 
-			if (_versionService.VersionChanged("configs", out var versionConfigs, out var _))
+			if (_versionService.VersionChanged("configs", out var versionConfigs, out _))
 			{
 				_logger.LogDebug($"{nameof(ElasticSearchManagementService)}.{nameof(CheckAsync)}(): Version Change detected for: configs");
 
@@ -188,7 +192,7 @@ namespace bnNETElasticSearchManagementService.Services
 				// The configs block reuses the initial-deployment flags set by the earlier
 				// VersionChanged calls. A component installed in this same run is not restarted
 				// here, so services that were never started stay stopped.
-				if (!initialDeploymentElasticsarch)
+				if (!initialDeploymentElasticsearch)
 					_deploymentService.TryRestartService("elasticsearch");
 
 				if (!initialDeploymentLogstash)
@@ -200,7 +204,7 @@ namespace bnNETElasticSearchManagementService.Services
 				_versionService.SetNewLocalVersion("configs");
 			}
 
-			if (_versionService.VersionChanged("templates", out var versionTemplates, out var _))
+			if (_versionService.VersionChanged("templates", out var versionTemplates, out _))
 			{
 				_logger.LogDebug($"{nameof(ElasticSearchManagementService)}.{nameof(CheckAsync)}(): Version Change detected for: templates");
 
@@ -211,7 +215,7 @@ namespace bnNETElasticSearchManagementService.Services
 				// On a first Elasticsearch install the templates are not pushed here.
 				// ConfigureInitiallyAsync runs after this block and handles the fresh cluster
 				// instead.
-				if (!initialDeploymentElasticsarch)
+				if (!initialDeploymentElasticsearch)
 				{
 					var changedAktivitaetenTemplate = await _elasticSearchService.PutIndexTemplateAsync(Index.Aktivitaeten, "Aktivitaeten.json").ConfigureAwait(false);
 					var changedArtikelTemplate = await _elasticSearchService.PutIndexTemplateAsync(Index.Artikel, "Artikel.json").ConfigureAwait(false);
@@ -259,12 +263,12 @@ namespace bnNETElasticSearchManagementService.Services
 
 			// This runs after the templates block, so a first install gets its initial
 			// configuration once the template files are deployed.
-			if (initialDeploymentElasticsarch)
+			if (initialDeploymentElasticsearch)
 			{
 				await _elasticSearchService.ConfigureInitiallyAsync().ConfigureAwait(false);
 			}
 
-			if (_versionService.VersionChanged("queries", out var versionQueries, out var _))
+			if (_versionService.VersionChanged("queries", out var versionQueries, out _))
 			{
 				_logger.LogDebug($"{nameof(ElasticSearchManagementService)}.{nameof(CheckAsync)}(): Version Change detected for: queries");
 
@@ -285,7 +289,7 @@ namespace bnNETElasticSearchManagementService.Services
 				_versionService.SetNewLocalVersion("queries");
 			}
 
-			if (_versionService.VersionChanged("pipelines", out var versionPipelines, out var _))
+			if (_versionService.VersionChanged("pipelines", out var versionPipelines, out _))
 			{
 				_logger.LogDebug($"{nameof(ElasticSearchManagementService)}.{nameof(CheckAsync)}(): Version Change detected for: pipelines");
 
@@ -327,18 +331,18 @@ namespace bnNETElasticSearchManagementService.Services
 
 			// The host is written when the stored server is missing or differs from this machine.
 			// It is also always written on a first Elasticsearch install.
-			if ((await ElasticHostNotExistsOrChanged().ConfigureAwait(false)) || initialDeploymentElasticsarch)
+			if ((await ElasticHostNotExistsOrChanged().ConfigureAwait(false)) || initialDeploymentElasticsearch)
 			{
-				_logger.LogDebug($"{nameof(ElasticSearchManagementService)}.{nameof(CheckAsync)}(): ElasticHostNotExistsOrChanged: True, InitialDeploymentElasticsearch: {initialDeploymentElasticsarch}");
+				_logger.LogDebug($"{nameof(ElasticSearchManagementService)}.{nameof(CheckAsync)}(): ElasticHostNotExistsOrChanged: True, InitialDeploymentElasticsearch: {initialDeploymentElasticsearch}");
 
 				await SetElasticHost().ConfigureAwait(false);
 			}
 
 			// The trigger listener port follows the same rule as the host: it is written when
 			// missing, changed, or on a first install.
-			if (await TriggerListenerPortNotExistsOrChanged().ConfigureAwait(false) || initialDeploymentElasticsarch)
+			if (await TriggerListenerPortNotExistsOrChanged().ConfigureAwait(false) || initialDeploymentElasticsearch)
 			{
-				_logger.LogDebug($"{nameof(ElasticSearchManagementService)}.{nameof(CheckAsync)}(): TriggerListenerPortNotExistsOrChanged: True, InitialDeploymentElasticsearch: {initialDeploymentElasticsarch}");
+				_logger.LogDebug($"{nameof(ElasticSearchManagementService)}.{nameof(CheckAsync)}(): TriggerListenerPortNotExistsOrChanged: True, InitialDeploymentElasticsearch: {initialDeploymentElasticsearch}");
 
 				await SetElasticTriggerListeningPort().ConfigureAwait(false);
 			}
@@ -354,7 +358,7 @@ namespace bnNETElasticSearchManagementService.Services
 			// calls above fail before this point is reached.
 			await HandleElasticsearchOutage().ConfigureAwait(false);
 
-			var uniqueDbs = await _mandantenService.GetUniqueDbsAsync(System.IO.Path.Combine(_appPath, "bnSettings.xml")).ConfigureAwait(false);
+			var uniqueDbs = await _mandantenService.GetUniqueDbsAsync(Path.Combine(_appPath, "bnSettings.xml")).ConfigureAwait(false);
 
 			// Old deletion rows are removed before the trigger is re-enabled, on every database in
 			// the "artikel" group.
@@ -387,8 +391,8 @@ namespace bnNETElasticSearchManagementService.Services
 			// existing value is never overwritten, even if the settings file has changed since.
 			if (string.IsNullOrWhiteSpace(uniqueDbsSerialized))
 			{
-				var uniqueDbs = await _mandantenService.GetUniqueDbsAsync(System.IO.Path.Combine(_appPath, "bnSettings.xml")).ConfigureAwait(false);
-				uniqueDbsSerialized = Newtonsoft.Json.JsonConvert.SerializeObject(uniqueDbs);
+				var uniqueDbs = await _mandantenService.GetUniqueDbsAsync(Path.Combine(_appPath, "bnSettings.xml")).ConfigureAwait(false);
+				uniqueDbsSerialized = JsonConvert.SerializeObject(uniqueDbs);
 				await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, "ElasticUniqueDbs", uniqueDbsSerialized).ConfigureAwait(false);
 			}
 		}
@@ -469,13 +473,13 @@ namespace bnNETElasticSearchManagementService.Services
 				var logstashServiceRunning = _deploymentService.ServiceRunning("logstash");
 				if (logstashServiceRunning)
 				{
-					_logger.LogDebug($"Elasticsearch-Service not running, waiting 10s");
+					_logger.LogDebug("Elasticsearch-Service not running, waiting 10s");
 					await Task.Delay(10000).ConfigureAwait(false);
 
 					var serviceRunningAfterWaiting = _deploymentService.ServiceRunning("elasticsearch");
 					if (serviceRunningAfterWaiting)
 					{
-						_logger.LogDebug($"Elasticsearch-Service alive again after 10s");
+						_logger.LogDebug("Elasticsearch-Service alive again after 10s");
 						return;
 					}
 					else
@@ -549,7 +553,7 @@ namespace bnNETElasticSearchManagementService.Services
 
 			// The comparison ignores case in the current culture. An empty stored server always
 			// counts as changed.
-			return string.IsNullOrEmpty(server) || !string.Equals(server, System.Environment.MachineName, StringComparison.CurrentCultureIgnoreCase);
+			return string.IsNullOrEmpty(server) || !string.Equals(server, Environment.MachineName, StringComparison.CurrentCultureIgnoreCase);
 		}
 
 		private async Task<bool> TriggerListenerPortNotExistsOrChanged()
@@ -569,7 +573,7 @@ namespace bnNETElasticSearchManagementService.Services
 		{
 			_logger.LogTrace($"{nameof(ElasticSearchManagementService)}.{nameof(SetElasticHost)}()");
 
-			var hostname = System.Environment.MachineName;
+			var hostname = Environment.MachineName;
 			var alvedorUserDb = _bnControlIniReader.GetValue("SQLConnect", "ALVEDORUser", string.Empty);
 
 			// An empty machine name falls back to "localhost". The port comes from the settings as
@@ -587,7 +591,7 @@ namespace bnNETElasticSearchManagementService.Services
 			await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, "ElasticTriggerListenerPort", string.IsNullOrEmpty(_triggerListenerPort) ? "55555" : _triggerListenerPort).ConfigureAwait(false);
 		}
 
-		private async Task EnableArtikelDeletedTriggerIfDisabled(System.Collections.Generic.Dictionary<string, System.Collections.Generic.IEnumerable<DtoUniqueConnectionString>> uniqueDbs)
+		private async Task EnableArtikelDeletedTriggerIfDisabled(Dictionary<string, IEnumerable<DtoUniqueConnectionString>> uniqueDbs)
 		{
 			_logger.LogTrace($"{nameof(ElasticSearchManagementService)}.{nameof(EnableArtikelDeletedTriggerIfDisabled)}()");
 
@@ -600,7 +604,7 @@ namespace bnNETElasticSearchManagementService.Services
 			}
 		}
 
-		private async Task RemoveAllObsoleteArtikelDeletedRows(System.Collections.Generic.Dictionary<string, System.Collections.Generic.IEnumerable<DtoUniqueConnectionString>> uniqueDbs)
+		private async Task RemoveAllObsoleteArtikelDeletedRows(Dictionary<string, IEnumerable<DtoUniqueConnectionString>> uniqueDbs)
 		{
 			_logger.LogTrace($"{nameof(ElasticSearchManagementService)}.{nameof(RemoveAllObsoleteArtikelDeletedRows)}()");
 

@@ -69,13 +69,13 @@ namespace bnNETElasticSearchManagementService.Services
             sc.WaitForStatus(ServiceControllerStatus.Running, _serviceTimeout);
 
             await Task.Delay(DelayExtraLong).ConfigureAwait(false);
-            await CummulativeRetry(async delay =>
+            await CumulativeRetry(async delay =>
             {
                 await Task.Delay(delay).ConfigureAwait(false);
                 await _managementService.ChangePasswordAsync(
                     user: "elastic",
                     password: "<ELASTIC_PASSWORD>").ConfigureAwait(false);
-            }, errorMsg: $"Fehler beim Aendern des Passworts fuer den Benutzer `elastic`").ConfigureAwait(false);
+            }, errorMsg: "Fehler beim Aendern des Passworts fuer den Benutzer `elastic`").ConfigureAwait(false);
 
             await Task.Delay(DelayMiddle).ConfigureAwait(false);
 
@@ -104,14 +104,14 @@ namespace bnNETElasticSearchManagementService.Services
                 return;
             }
 
-            using (Process process1 = Process.Start("cmd.exe", $"/c netsh advfirewall firewall add rule name=\"ALVEDOR ElasticSearch ({elasticSearchPort})\" dir=in action=allow localport={elasticSearchPort} protocol=TCP"))
+            using (Process elasticSearchRuleProcess = Process.Start("cmd.exe", $"/c netsh advfirewall firewall add rule name=\"ALVEDOR ElasticSearch ({elasticSearchPort})\" dir=in action=allow localport={elasticSearchPort} protocol=TCP"))
             {
-                process1?.WaitForExit();
-                _logger.LogInfo($"Exitcode beim Anlagen der Firewallregel fuer Port {_elasticSearchPort}: {process1?.ExitCode}");
-                using (Process process2 = Process.Start("cmd.exe", $"/c netsh advfirewall firewall add rule name=\"ALVEDOR ElasticSearch Trigger ({triggerListenerPort})\" dir=in action=allow localport={triggerListenerPort} protocol=TCP"))
+                elasticSearchRuleProcess?.WaitForExit();
+                _logger.LogInfo($"Exitcode beim Anlagen der Firewallregel fuer Port {_elasticSearchPort}: {elasticSearchRuleProcess?.ExitCode}");
+                using (Process triggerRuleProcess = Process.Start("cmd.exe", $"/c netsh advfirewall firewall add rule name=\"ALVEDOR ElasticSearch Trigger ({triggerListenerPort})\" dir=in action=allow localport={triggerListenerPort} protocol=TCP"))
                 {
-                    process2?.WaitForExit();
-                    _logger.LogInfo($"Exitcode beim Anlagen der Firewallregel fuer Port {_triggerListenerPort}: {process2?.ExitCode}");
+                    triggerRuleProcess?.WaitForExit();
+                    _logger.LogInfo($"Exitcode beim Anlagen der Firewallregel fuer Port {_triggerListenerPort}: {triggerRuleProcess?.ExitCode}");
                 }
             }
         }
@@ -120,7 +120,7 @@ namespace bnNETElasticSearchManagementService.Services
         {
             _logger.LogTrace($"{nameof(ElasticSearchService)}.{nameof(PutInitialConfig)}()");
 
-            await CummulativeRetry(async delay =>
+            await CumulativeRetry(async delay =>
             {
                 using var sc = new ServiceController("elasticsearch");
                 if (sc.Status == ServiceControllerStatus.Running)
@@ -195,7 +195,7 @@ namespace bnNETElasticSearchManagementService.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Watermarks konnten nicht korrekt gesetzt werden.", watermarks);
+                _logger.LogError(ex, "Watermarks konnten nicht korrekt gesetzt werden.", watermarks);
             }
         }
 
@@ -215,7 +215,7 @@ namespace bnNETElasticSearchManagementService.Services
             }
             catch (Exception ex)
             {
-                _logger.LogWarning(ex, $"Fehler beim Versuch die AdditionalSettings zu deserialisieren.");
+                _logger.LogWarning(ex, "Fehler beim Versuch die AdditionalSettings zu deserialisieren.");
                 return null;
             }
 
@@ -283,12 +283,12 @@ namespace bnNETElasticSearchManagementService.Services
             return Task.WhenAll(aktsTask, articlesTask, archiveTask, addrsTask);
         }
 
-        private async Task CummulativeRetry(Func<int, Task> function, string errorMsg, int maxTries = 3)
+        private async Task CumulativeRetry(Func<int, Task> function, string errorMsg, int maxTries = 3)
         {
-            _logger.LogTrace($"{nameof(ElasticSearchService)}.{nameof(CummulativeRetry)}({function?.Method?.Name}, {errorMsg}, {maxTries})");
+            _logger.LogTrace($"{nameof(ElasticSearchService)}.{nameof(CumulativeRetry)}({function?.Method?.Name}, {errorMsg}, {maxTries})");
             if (function == null)
                 return;
-            int delay = 30000;
+            int delay = DelayLong;
             int count = 0;
             while (true)
             {
@@ -299,7 +299,7 @@ namespace bnNETElasticSearchManagementService.Services
                 }
                 catch (Exception ex)
                 {
-                    delay = 30000 * ++count;
+                    delay = DelayLong * ++count;
                     _logger.LogWarning(ex, $"{errorMsg}, Retrying: Versuch {count} von {maxTries} mit Delay: {delay}");
                     if (count >= maxTries)
                         throw;

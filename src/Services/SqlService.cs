@@ -222,10 +222,10 @@ namespace bnNETElasticSearchManagementService.Services
                         while (await reader.ReadAsync().ConfigureAwait(false))
                         {
                             if (await reader.IsDBNullAsync(0).ConfigureAwait(false)) { continue; }
-                            string mandant = reader.GetString(0);
-                            if (!String.IsNullOrEmpty(mandant))
+                            string pfad = reader.GetString(0);
+                            if (!String.IsNullOrEmpty(pfad))
                             {
-                                archive.Add(mandant);
+                                archive.Add(pfad);
                             }
                         }
                         conn.Close();

@@ -31,7 +31,7 @@ namespace bnNETElasticSearchManagementService.Services
             _triggerService = triggerService;
             int port = int.Parse(elasticSearchSettings.TriggerListenerPort.Value);
             _tcpListener = new TcpListener(IPAddress.Any, port);
-            _listenerThread = new Thread(new ThreadStart(Listen)) { IsBackground = true };
+            _listenerThread = new Thread(Listen) { IsBackground = true };
         }
 
         public void StartListening()
@@ -51,7 +51,7 @@ namespace bnNETElasticSearchManagementService.Services
                 while (true)
                 {
                     var clientHandler = _tcpListener.AcceptTcpClient();
-                    var clientThread = new Thread(new ParameterizedThreadStart(HandleClient)) { IsBackground = true };
+                    var clientThread = new Thread(HandleClient) { IsBackground = true };
                     clientThread.Start(clientHandler);
                 }
             }
@@ -60,7 +60,7 @@ namespace bnNETElasticSearchManagementService.Services
                 throw;
             }
         }
-        private void HandleClient(Object clientObj)
+        private void HandleClient(object clientObj)
         {
             _logger.LogTrace($"{nameof(TcpListenerService)}.{nameof(HandleClient)}({clientObj}) as BackgroundThread");
 

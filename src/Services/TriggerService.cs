@@ -1,4 +1,6 @@
 using bnNETElasticSearchManagementService.Model.TcpListener;
+using bnNETElasticSearchManagementService.Model.TcpListener.Enums;
+using bnNETElasticSearchManagementService.Model.TcpListener.Enums;
 using bnNETElasticSearchManagementService.Services.Contracts;
 using ALVEDOR.Logging;
 using Alvedor.ElasticSearch.Library.Model.Enums;
@@ -32,7 +34,7 @@ namespace bnNETElasticSearchManagementService.Services
         /// new index name. Where an empty string is passed instead of a name, no index is recreated
         /// for that trigger.
         /// </summary>
-        public async Task ProcessTrigger(Model.TcpListener.DtoTrigger trigger)
+        public async Task ProcessTrigger(DtoTrigger trigger)
         {
             _logger.LogTrace($"TriggerService.ProcessTrigger({trigger.TriggerType})");
 
@@ -44,20 +46,20 @@ namespace bnNETElasticSearchManagementService.Services
             {
                 switch (trigger.TriggerType)
                 {
-                    case Model.TcpListener.Enums.TriggerType.MandantHinzugefuegt:
+                    case TriggerType.MandantHinzugefuegt:
                         // A new tenant only rebuilds all pipelines, with empty index names and no new
                         // indexes. A removed tenant below recreates all four indexes so that data from
                         // the removed tenant is not kept.
                         await _logstashPipelineService.RebuildPipelinesAsync(true, "", "", "", "").ConfigureAwait(false);
                         break;
-                    case Model.TcpListener.Enums.TriggerType.MandantEntfernt:
+                    case TriggerType.MandantEntfernt:
                         string aktivitaetenIndexName = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
                         string adressenIndexName = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
                         string artikelIndexName = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
                         string archivIndexName = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
                         await _logstashPipelineService.RebuildPipelinesAsync(true, aktivitaetenIndexName, adressenIndexName, artikelIndexName, archivIndexName).ConfigureAwait(false);
                         break;
-                    case Model.TcpListener.Enums.TriggerType.DatenbankPfadGeaendert:
+                    case TriggerType.DatenbankPfadGeaendert:
                         // Only these four family names are handled. Any other DatenbankFamilie matches
                         // no case, so nothing is rebuilt, although Logstash is still stopped and
                         // started again. This path reads Payload without a null check, unlike the
@@ -83,39 +85,39 @@ namespace bnNETElasticSearchManagementService.Services
                         }
                         break;
                     // The artikel index is recreated here, the same as for ArtikeldatenbankGeaendert.
-                    case Model.TcpListener.Enums.TriggerType.DatacverGeaendert:
+                    case TriggerType.DatacverGeaendert:
                         string indexName = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
                         await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexName).ConfigureAwait(false);
                         break;
-                    case Model.TcpListener.Enums.TriggerType.ArtikeldatenbankHinzugefuegt:
+                    case TriggerType.ArtikeldatenbankHinzugefuegt:
                         await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
                         break;
-                    case Model.TcpListener.Enums.TriggerType.ArtikeldatenbankGeaendert:
+                    case TriggerType.ArtikeldatenbankGeaendert:
                         string indexNameArtikelDbGeaendert = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
                         await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexNameArtikelDbGeaendert).ConfigureAwait(false);
                         break;
-                    case Model.TcpListener.Enums.TriggerType.ArtikeldatenbankEntfernt:
+                    case TriggerType.ArtikeldatenbankEntfernt:
                         await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
                         break;
                     // Archive and catalogue add or remove events only rebuild the pipeline, with an
                     // empty index name, so the existing index is kept.
-                    case Model.TcpListener.Enums.TriggerType.ArchivdatenbankHinzugefuegt:
-                    case Model.TcpListener.Enums.TriggerType.ArchivdatenbankAngehaengt:
+                    case TriggerType.ArchivdatenbankHinzugefuegt:
+                    case TriggerType.ArchivdatenbankAngehaengt:
                         await _logstashPipelineService.RebuildPipelineArchivAsync(true, "").ConfigureAwait(false);
                         break;
-                    case Model.TcpListener.Enums.TriggerType.ArchivdatenbankGetrennt:
+                    case TriggerType.ArchivdatenbankGetrennt:
                         await _logstashPipelineService.RebuildPipelineArchivAsync(true, "").ConfigureAwait(false);
                         break;
-                    case Model.TcpListener.Enums.TriggerType.ArchivdatenbankEntfernt:
+                    case TriggerType.ArchivdatenbankEntfernt:
                         await _logstashPipelineService.RebuildPipelineArchivAsync(true, "").ConfigureAwait(false);
                         break;
-                    case Model.TcpListener.Enums.TriggerType.KatalogHinzugefuegt:
+                    case TriggerType.KatalogHinzugefuegt:
                         await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
                         break;
-                    case Model.TcpListener.Enums.TriggerType.KatalogEntfernt:
+                    case TriggerType.KatalogEntfernt:
                         await _logstashPipelineService.RebuildPipelineArtikelAsync(true, "").ConfigureAwait(false);
                         break;
-                    case Model.TcpListener.Enums.TriggerType.ManuellerIndexNeuaufbau:
+                    case TriggerType.ManuellerIndexNeuaufbau:
                         // A missing Payload or Index becomes null, which falls to the default branch
                         // and rebuilds all four indexes.
                         Index? idx = trigger.Payload?.Index;
@@ -149,7 +151,7 @@ namespace bnNETElasticSearchManagementService.Services
                     default:
                         // Logstash was stopped already; the finally block below starts it again, as it
                         // does after an exception from any of the awaited calls above.
-                        throw new ArgumentOutOfRangeException("trigger", $"Der angegebene TriggerType existiert nicht.");
+                        throw new ArgumentOutOfRangeException(nameof(trigger), "Der angegebene TriggerType existiert nicht.");
                 }
             }
             finally

@@ -1,3 +1,5 @@
+using bnNETElasticSearchManagementService.Model.TcpListener.Enums;
+
 namespace bnNETElasticSearchManagementService.Model.TcpListener
 {
     /// <summary>
@@ -5,7 +7,7 @@ namespace bnNETElasticSearchManagementService.Model.TcpListener
     /// </summary>
     public class DtoTriggerResponse
     {
-        public bnNETElasticSearchManagementService.Model.TcpListener.Enums.ResponseCode Code { get; set; }
+        public ResponseCode Code { get; set; }
         public string Response { get; set; }
     }
 }
