@@ -1,5 +1,9 @@
 using bnNETElasticSearchManagementService.Comparer;
 using bnNETElasticSearchManagementService.Config.Logstash;
+using bnNETElasticSearchManagementService.Config.Logstash.Adressen;
+using bnNETElasticSearchManagementService.Config.Logstash.Aktivitaeten;
+using bnNETElasticSearchManagementService.Config.Logstash.Archiv;
+using bnNETElasticSearchManagementService.Config.Logstash.Artikel;
 using bnNETElasticSearchManagementService.Helper;
 using bnNETElasticSearchManagementService.Model;
 using bnNETElasticSearchManagementService.Model.ElasticSearchSettings;
@@ -333,7 +337,7 @@ namespace bnNETElasticSearchManagementService.Services
         /// separators inside the YAML string; {0} is the escaped logstash directory.
         /// </summary>
         private void AktivitaetenAddPipelineWriter() {
-            StandardPipelineWriter("\r\n- pipeline.id: aktivitaeten_add\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\aktivitaeten\\\\\\\\add\\\\\\\\*.conf\"\r\n");
+            StandardPipelineWriter(AktivitaetenAdd.Pipeline);
         }
 
         /// <summary>
@@ -347,12 +351,12 @@ namespace bnNETElasticSearchManagementService.Services
 
             foreach (var uniqueDbConnectionString in uniqueConnectionStringsAktivitaetenmanagement) {
                 File.AppendAllText(Path.Combine(pipelineDirPath, "input.conf"),
-                    string.Format("\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{4}\"\r\n    jdbc_password => \"{5}\"\r\n    {3}\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\aktivitaeten\\\\\\\\queries\\\\\\\\aktivitaeten.sql\"\r\n    clean_run => false\r\n    use_column_value => true\r\n    tracking_column => \"editdate\"\r\n    tracking_column_type => \"timestamp\"\r\n    type => \"{2}\"\r\n    last_run_metadata_path => \"{0}\\\\\\\\pipelines\\\\\\\\aktivitaeten\\\\\\\\.logstash_jdbc_last_run_aktivitaeten_{2}\"\r\n  }}\r\n\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{4}\"\r\n    jdbc_password => \"{5}\"\r\n    {3}\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\aktivitaeten\\\\\\\\queries\\\\\\\\infoEintraege.sql\"\r\n    clean_run => false\r\n    use_column_value => true\r\n    tracking_column => \"editdate\"\r\n    tracking_column_type => \"timestamp\"\r\n    type => \"{2}\"\r\n    last_run_metadata_path => \"{0}\\\\\\\\pipelines\\\\\\\\aktivitaeten\\\\\\\\.logstash_jdbc_last_run_infoEintraege_{2}\"\r\n  }}\r\n\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{4}\"\r\n    jdbc_password => \"{5}\"\r\n    {3}\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\aktivitaeten\\\\\\\\queries\\\\\\\\adressen.sql\"\r\n    clean_run => false\r\n    use_column_value => true\r\n    tracking_column => \"editdate\"\r\n    tracking_column_type => \"timestamp\"\r\n    type => \"{2}\"\r\n    last_run_metadata_path => \"{0}\\\\\\\\pipelines\\\\\\\\aktivitaeten\\\\\\\\.logstash_jdbc_last_run_adressen_{2}\"\r\n  }}\r\n", _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, scheduler ? SchedulingHelper.GenerateScheduler(_aktivitaetenSchedulerPattern) : "", uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
+                    string.Format(AktivitaetenAdd.Input, _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, scheduler ? SchedulingHelper.GenerateScheduler(_aktivitaetenSchedulerPattern) : "", uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
             }
 
             foreach (var uniqueDbConnectionString in uniqueConnectionStringsAktivitaetenmanagement) {
                 File.AppendAllText(Path.Combine(pipelineDirPath, "input.conf"),
-                        string.Format("\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{3}\"\r\n    jdbc_password => \"{4}\"\r\n    schedule => \"0 1 * * * UTC\"\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\aktivitaeten\\\\\\\\queries\\\\\\\\aktivitaeten_nightly.sql\"\r\n    clean_run => true\r\n    record_last_run => false\r\n    type => \"{2}\"\r\n  }}\r\n\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{3}\"\r\n    jdbc_password => \"{4}\"\r\n    schedule => \"0 1 * * * UTC\"\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\aktivitaeten\\\\\\\\queries\\\\\\\\infoEintraege_nightly.sql\"\r\n    clean_run => true\r\n    record_last_run => false\r\n    type => \"{2}\"\r\n  }}\r\n\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{3}\"\r\n    jdbc_password => \"{4}\"\r\n    schedule => \"0 1 * * * UTC\"\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\aktivitaeten\\\\\\\\queries\\\\\\\\adressen_nightly.sql\"\r\n    clean_run => true\r\n    record_last_run => false\r\n    type => \"{2}\"\r\n  }}\r\n", _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
+                        string.Format(AktivitaetenAdd.InputNightly, _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
             }
         }
 
@@ -361,16 +365,16 @@ namespace bnNETElasticSearchManagementService.Services
 
             foreach (var uniqueDbConnectionString in uniqueConnectionStringsAktivitaetenmanagement) {
                 File.AppendAllText(Path.Combine(pipelineDirPath, "filter.mandanten.conf"),
-                    string.Format("\r\n  # Add Mandanten Array\r\n  if [type] == \"{0}\" {{\r\n    ruby {{\r\n      code => 'event.set(\"mandanten\", [{1}])'\r\n    }}\r\n  }}\r\n", uniqueDbConnectionString.AsCleanDbString, BuildArrayString(uniqueDbConnectionString.Mandaten)));
+                    string.Format(AktivitaetenAdd.FilterMandanten, uniqueDbConnectionString.AsCleanDbString, BuildArrayString(uniqueDbConnectionString.Mandaten)));
             }
         }
 
         private void AktivitaetenAddOutputWriter(string pipelineDirPath, string indexName) {
-            StandardOutputWriter(pipelineDirPath, indexName, "\r\n  elasticsearch {{\r\n    hosts => [ \"http://localhost:{3}\" ]\r\n    index => \"{2}\"\r\n    document_id => \"%{{type}}_%{{aktivitaetenid}}\"\r\n    action => \"update\"\r\n    doc_as_upsert => true\r\n    data_stream => \"false\"\r\n    user => \"{0}\"\r\n    password => \"{1}\"\r\n  }}\r\n");
+            StandardOutputWriter(pipelineDirPath, indexName, AktivitaetenAdd.Output);
         }
 
         private void AdressenAddPipelineWriter() {
-            StandardPipelineWriter("\r\n- pipeline.id: adressen_add\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\adressen\\\\\\\\add\\\\\\\\*.conf\"\r\n");
+            StandardPipelineWriter(AdressenAdd.Pipeline);
         }
 
         private void AdressenAddInputWriter(string pipelineDirPath, Dictionary<string, IEnumerable<DtoUniqueConnectionString>> uniqueDbs, bool scheduler = false) {
@@ -378,12 +382,12 @@ namespace bnNETElasticSearchManagementService.Services
 
             foreach (var uniqueDbConnectionString in uniqueConnectionStringsAdressmanagement) {
                 File.AppendAllText(Path.Combine(pipelineDirPath, "input.conf"),
-                    string.Format("\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{4}\"\r\n    jdbc_password => \"{5}\"\r\n    {3}\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\adressen\\\\\\\\queries\\\\\\\\adressen.sql\"\r\n    clean_run => false\r\n    use_column_value => true\r\n    tracking_column => \"editdate\"\r\n    tracking_column_type => \"timestamp\"\r\n    type => \"{2}\"\r\n    last_run_metadata_path => \"{0}\\\\\\\\pipelines\\\\\\\\adressen\\\\\\\\.logstash_jdbc_last_run_adressen_{2}\"\r\n  }}\r\n\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{4}\"\r\n    jdbc_password => \"{5}\"\r\n    {3}\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\adressen\\\\\\\\queries\\\\\\\\kontakte.sql\"\r\n    clean_run => false\r\n    use_column_value => true\r\n    tracking_column => \"editdate\"\r\n    tracking_column_type => \"timestamp\"\r\n    type => \"{2}\"\r\n    last_run_metadata_path => \"{0}\\\\\\\\pipelines\\\\\\\\adressen\\\\\\\\.logstash_jdbc_last_run_kontakte_{2}\"\r\n  }}\r\n", _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, scheduler ? SchedulingHelper.GenerateScheduler(_adressenSchedulerPattern) : "", uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
+                    string.Format(AdressenAdd.Input, _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, scheduler ? SchedulingHelper.GenerateScheduler(_adressenSchedulerPattern) : "", uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
             }
 
             foreach (var uniqueDbConnectionString in uniqueConnectionStringsAdressmanagement) {
                 File.AppendAllText(Path.Combine(pipelineDirPath, "input.conf"),
-                        string.Format("\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{3}\"\r\n    jdbc_password => \"{4}\"\r\n    schedule => \"0 1 * * * UTC\"\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\adressen\\\\\\\\queries\\\\\\\\adressen_nightly.sql\"\r\n    clean_run => true\r\n    record_last_run => false\r\n    type => \"{2}\"\r\n  }}\r\n\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{3}\"\r\n    jdbc_password => \"{4}\"\r\n    schedule => \"0 1 * * * UTC\"\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\adressen\\\\\\\\queries\\\\\\\\kontakte_nightly.sql\"\r\n    clean_run => true\r\n    record_last_run => false\r\n    type => \"{2}\"\r\n  }}\r\n", _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
+                        string.Format(AdressenAdd.InputNightly, _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
             }
         }
 
@@ -392,16 +396,16 @@ namespace bnNETElasticSearchManagementService.Services
 
             foreach (var uniqueDbConnectionString in uniqueConnectionStringsAdressmanagement) {
                 File.AppendAllText(Path.Combine(pipelineDirPath, "filter.mandanten.conf"),
-                    string.Format("\r\n  # Add Mandanten Array\r\n  if [type] == \"{0}\" {{\r\n    ruby {{\r\n      code => 'event.set(\"mandanten\", [{1}])'\r\n    }}\r\n  }}\r\n", uniqueDbConnectionString.AsCleanDbString, BuildArrayString(uniqueDbConnectionString.Mandaten)));
+                    string.Format(AdressenAdd.FilterMandanten, uniqueDbConnectionString.AsCleanDbString, BuildArrayString(uniqueDbConnectionString.Mandaten)));
             }
         }
 
         private void AdressenAddOutputWriter(string pipelineDirPath, string indexName) {
-            StandardOutputWriter(pipelineDirPath, indexName, "\r\n  elasticsearch {{\r\n    hosts => [ \"http://localhost:{3}\" ]\r\n    index => \"{2}\"\r\n    document_id => \"%{{type}}_%{{adrnrges}}\"\r\n    action => \"update\"\r\n    doc_as_upsert => true\r\n    data_stream => \"false\"\r\n    user => \"{0}\"\r\n    password => \"{1}\"\r\n  }}\r\n");
+            StandardOutputWriter(pipelineDirPath, indexName, AdressenAdd.Output);
         }
 
         private void ArtikelAddPipelineWriter() {
-            StandardPipelineWriter("\r\n- pipeline.id: artikel_add\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\artikel\\\\\\\\add\\\\\\\\*.conf\"\r\n");
+            StandardPipelineWriter(ArtikelAdd.Pipeline);
         }
 
         private void ArtikelAddInputWriter(string pipelineDirPath, Dictionary<string, IEnumerable<DtoUniqueConnectionString>> uniqueDbs, bool scheduler = false) {
@@ -425,7 +429,7 @@ namespace bnNETElasticSearchManagementService.Services
             var currentScheduler = 0;
             foreach (var uniqueDbConnectionString in uniqueConnectionStringsArtikel) {
                 File.AppendAllText(Path.Combine(pipelineDirPath, "input.conf"),
-                    string.Format("\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{4}\"\r\n    jdbc_password => \"{5}\"\r\n    {3}\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\artikel\\\\\\\\queries\\\\\\\\artikel.sql\"\r\n    clean_run => false\r\n    use_column_value => true\r\n    tracking_column => \"editdate\"\r\n    tracking_column_type => \"timestamp\"\r\n    type => \"{2}\"\r\n    last_run_metadata_path => \"{0}\\\\\\\\pipelines\\\\\\\\artikel\\\\\\\\.logstash_jdbc_last_run_artikel_{2}\"\r\n  }}\r\n\r\n", _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, scheduler ? schedulers[currentScheduler++] : "", uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
+                    string.Format(ArtikelAdd.Input, _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, scheduler ? schedulers[currentScheduler++] : "", uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
 
 
                 var korrespondierendeDbs = GetKorrespondierendeBnwinsDbs(uniqueConnectionStringsReferenzen, uniqueDbConnectionString);
@@ -438,7 +442,7 @@ namespace bnNETElasticSearchManagementService.Services
                     // joins both names, so one reference database feeding several artikel
                     // databases keeps separate tracking.
                     File.AppendAllText(Path.Combine(pipelineDirPath, "input.conf"),
-                        string.Format("\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{4}\"\r\n    jdbc_password => \"{5}\"\r\n    {3}\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\artikel\\\\\\\\queries\\\\\\\\referenzen.sql\"\r\n    clean_run => false\r\n    use_column_value => true\r\n    tracking_column => \"editdate\"\r\n    tracking_column_type => \"timestamp\"\r\n    type => \"{6}\"\r\n    last_run_metadata_path => \"{0}\\\\\\\\pipelines\\\\\\\\artikel\\\\\\\\.logstash_jdbc_last_run_referenzen_{6}_{2}\"\r\n  }}\r\n\r\n", _logstashDirectory.Escape(), BuildSqlConnectionString(korrespondierendeDb), korrespondierendeDb.AsCleanDbString, scheduler ? schedulers[currentScheduler++] : "", korrespondierendeDb.User, korrespondierendeDb.Password, uniqueDbConnectionString.AsCleanDbString));
+                        string.Format(ArtikelAdd.InputReferenzen, _logstashDirectory.Escape(), BuildSqlConnectionString(korrespondierendeDb), korrespondierendeDb.AsCleanDbString, scheduler ? schedulers[currentScheduler++] : "", korrespondierendeDb.User, korrespondierendeDb.Password, uniqueDbConnectionString.AsCleanDbString));
                 }
             }
         }
@@ -449,7 +453,7 @@ namespace bnNETElasticSearchManagementService.Services
             // Every event first gets an empty mandanten array. The catalogue blocks then append to
             // it, and the final block drops events still left empty.
             File.AppendAllText(Path.Combine(pipelineDirPath, "filter.mandanten.conf"),
-                string.Format("\r\n  # Create mandanten array\r\n  ruby {{\r\n    code => 'event.set(\"mandanten\", [])'\r\n  }}\r\n"));
+                string.Format(ArtikelAdd.FilterMandantenBegin));
 
             foreach (var uniqueDbConnectionString in uniqueConnectionStringsArtikel) {
                 string kataloge = string.Empty;
@@ -465,25 +469,25 @@ namespace bnNETElasticSearchManagementService.Services
                     
                     // {0} is the tenant key in quotes. An event whose bereich is in this catalogue
                     // list gains that tenant, and one event can collect several tenants.
-                    kataloge += string.Format("\r\n    # Add Katalogseinschraenkung\r\n    if [bereich] and [bereich] in [{1}] {{\r\n      ruby {{\r\n        code => '\r\n          tempMandanten = event.get(\"mandanten\") << {0}\r\n          event.set(\"mandanten\", tempMandanten)\r\n        '\r\n      }}\r\n    }}\r\n", "\"" + katalog.Key + "\"", BuildArrayString(katalog.Value));
+                    kataloge += string.Format(ArtikelAdd.FilterMandantenKataloge, "\"" + katalog.Key + "\"", BuildArrayString(katalog.Value));
                 }
 
                 File.AppendAllText(Path.Combine(pipelineDirPath, "filter.mandanten.conf"),
-                    string.Format("\r\n  # Add Mandanten Array\r\n  if [type] == \"{0}\" {{\r\n    {1}\r\n  }}\r\n", uniqueDbConnectionString.AsCleanDbString, kataloge));
+                    string.Format(ArtikelAdd.FilterMandanten, uniqueDbConnectionString.AsCleanDbString, kataloge));
             }
 
             // Events that matched no catalogue of any tenant are cancelled and never reach
             // Elasticsearch.
             File.AppendAllText(Path.Combine(pipelineDirPath, "filter.mandanten.conf"),
-                string.Format("\r\n  # Drop event if mandanten array is empty because then its not a valid document\r\n  ruby {{\r\n    code => '\r\n      if event.get(\"mandanten\").empty?\r\n        event.cancel\r\n      end\r\n    '\r\n  }}\r\n"));
+                string.Format(ArtikelAdd.FilterMandantenEnd));
         }
 
         private void ArtikelAddOutputWriter(string pipelineDirPath, string indexName) {
-            StandardOutputWriter(pipelineDirPath, indexName, "\r\n  elasticsearch {{\r\n    hosts => [ \"http://localhost:{3}\" ]\r\n    index => \"{2}\"\r\n    document_id => \"%{{type}}_%{{schluessel}}\"\r\n    action => \"update\"\r\n    doc_as_upsert => true\r\n    data_stream => \"false\"\r\n    user => \"{0}\"\r\n    password => \"{1}\"\r\n  }}\r\n");
+            StandardOutputWriter(pipelineDirPath, indexName, ArtikelAdd.Output);
         }
 
         private void ArtikelDeletePipelineWriter() {
-            StandardPipelineWriter("\r\n- pipeline.id: artikel_delete\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\artikel\\\\\\\\delete\\\\\\\\*.conf\"\r\n");
+            StandardPipelineWriter(ArtikelDelete.Pipeline);
         }
 
         private void ArtikelDeleteInputWriter(string pipelineDirPath, Dictionary<string, IEnumerable<DtoUniqueConnectionString>> uniqueDbs, bool scheduler = false) {
@@ -491,7 +495,7 @@ namespace bnNETElasticSearchManagementService.Services
 
             foreach (var uniqueDbConnectionString in uniqueConnectionStringsArtikel) {
                 File.AppendAllText(Path.Combine(pipelineDirPath, "input.conf"),
-                    string.Format("\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{3}\"\r\n    jdbc_password => \"{4}\"\r\n    schedule => \" */10 6-19 * * *\" \r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\artikel\\\\\\\\queries\\\\\\\\delete.sql\"\r\n    clean_run => false\r\n    use_column_value => true\r\n    tracking_column => \"loeschdatum\"\r\n    tracking_column_type => \"timestamp\"\r\n    type => \"{2}\"\r\n    last_run_metadata_path => \"{0}\\\\\\\\pipelines\\\\\\\\artikel\\\\\\\\.logstash_jdbc_last_run_delete_{2}\"\r\n  }}\r\n\r\n", _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
+                    string.Format(ArtikelDelete.Input, _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
             }
         }
 
@@ -503,7 +507,7 @@ namespace bnNETElasticSearchManagementService.Services
                 // date at or after the deletion date, the event is dropped, so an article re-added
                 // after queuing is not deleted from the index.
                 File.AppendAllText(Path.Combine(pipelineDirPath, "filter.mandanten.conf"),
-                    string.Format("\r\n  # Add Mandanten Array\r\n  if [type] == \"{0}\" {{\r\n\r\n    # Pruefen ob seit dem Enqueuen in die Loesch-Tabelle, bereits der Artikel neu hinzugefuegt wurde (z.B. durch DATANORM-Einlesen)\r\n    jdbc_streaming {{\r\n        jdbc_driver_library => \"{1}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n        jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n        jdbc_connection_string => \"{2}\"\r\n        jdbc_user => \"{3}\"\r\n        jdbc_password => \"{4}\"\r\n        statement => \"SELECT schluessel, CONVERT(datetime, COALESCE(AendDatum, CreateDate), 21) as editdate FROM ARTSATZB WHERE Schluessel = :schluessel\"\r\n        parameters => {{ \"schluessel\" => \"%{{schluessel}}\"}}\r\n        target => \"loeschdatum_check\"\r\n    }}\r\n\r\n    # Eintrag aus Loeschtabelle entfernen -> auskommentiert, passiert nun zyklisch via Dienst\r\n    #jdbc_streaming {{\r\n    #    jdbc_driver_library => \"{1}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    #    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    #    jdbc_connection_string => \"{2}\"\r\n    #    jdbc_user => \"{3}\"\r\n    #    jdbc_password => \"{4}\"\r\n    #    statement => \"DELETE FROM artikel_deleted WHERE Schluessel = :schluessel\"\r\n    #    parameters => {{ \"schluessel\" => \"%{{schluessel}}\"}}\r\n    #    target => \"deleted_table\"\r\n    #}}\r\n\r\n    if ([loeschdatum_check][0][schluessel] and [loeschdatum_check][0][schluessel] != \"\" and [loeschdatum_check][0][editdate] >= [loeschdatum]) {{\r\n        drop {{}}\r\n    }}\r\n  }}\r\n",
+                    string.Format(ArtikelDelete.FilterMandanten,
                         uniqueDbConnectionString.AsCleanDbString,
                         _logstashDirectory.Escape(),
                         BuildSqlConnectionString(uniqueDbConnectionString),
@@ -513,13 +517,13 @@ namespace bnNETElasticSearchManagementService.Services
         }
 
         private void ArtikelDeleteOutputWriter(string pipelineDirPath, string indexName) {
-            StandardOutputWriter(pipelineDirPath, indexName, "\r\n  elasticsearch {{\r\n    hosts => [ \"http://localhost:{3}\" ]\r\n    index => \"{2}\"\r\n    document_id => \"%{{type}}_%{{schluessel}}\"\r\n    action => \"delete\"\r\n    data_stream => \"false\"\r\n    user => \"{0}\"\r\n    password => \"{1}\"\r\n  }}\r\n");
+            StandardOutputWriter(pipelineDirPath, indexName, ArtikelDelete.Output);
         }
 
         private void ArchivAddPipelineWriter() {
             // The archiv add pipeline alone uses a persisted queue under the configured queue
             // path, capped at 20gb. With drain on, the queue is emptied before shutdown.
-            File.AppendAllText(_pipelinesYamlPath, string.Format("\r\n- pipeline.id: archiv_add\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  queue.type: persisted\r\n  queue.max_bytes: 20gb\r\n  queue.page_capacity: 512mb\r\n  queue.drain: true\r\n  path.queue: \"{1}\"\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\archiv\\\\\\\\add\\\\\\\\*.conf\"\r\n", _logstashDirectory.Escape(), _logstashQueuePath.Escape()));
+            File.AppendAllText(_pipelinesYamlPath, string.Format(ArchivAdd.Pipeline, _logstashDirectory.Escape(), _logstashQueuePath.Escape()));
         }
 
         private void ArchivAddInputWriter(string pipelineDirPath, Dictionary<string, IEnumerable<DtoUniqueConnectionString>> uniqueDbs, bool scheduler = false) {
@@ -545,7 +549,7 @@ namespace bnNETElasticSearchManagementService.Services
                 var safeArchivDataName = uniqueDbConnectionString.AsCleanDbString;
 
                 File.AppendAllText(Path.Combine(pipelineDirPath, "input.conf"),
-                    string.Format("\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{4}\"\r\n    jdbc_password => \"{5}\"\r\n    {3}\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\archiv\\\\\\\\queries\\\\\\\\archiv.sql\"\r\n    clean_run => false\r\n    use_column_value => true\r\n    tracking_column => \"editdate\"\r\n    tracking_column_type => \"timestamp\"\r\n    type => \"{2}\"\r\n    last_run_metadata_path => \"{0}\\\\\\\\pipelines\\\\\\\\archiv\\\\\\\\.logstash_jdbc_last_run_archiv_{2}\"\r\n  }}\r\n\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{4}\"\r\n    jdbc_password => \"{5}\"\r\n    {3}\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\archiv\\\\\\\\queries\\\\\\\\relations.sql\"\r\n    clean_run => false\r\n    use_column_value => true\r\n    tracking_column => \"editdate\"\r\n    tracking_column_type => \"timestamp\"\r\n    type => \"{2}\"\r\n    last_run_metadata_path => \"{0}\\\\\\\\pipelines\\\\\\\\archiv\\\\\\\\.logstash_jdbc_last_run_relations_{2}\"\r\n  }}\r\n\r\n", _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), safeArchivDataName, scheduler ? schedulers[currentScheduler++] : "", uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
+                    string.Format(ArchivAdd.Input, _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), safeArchivDataName, scheduler ? schedulers[currentScheduler++] : "", uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
 
                 // Each archivdaten database gets its own OCR query, with the database name placed
                 // into the template's {0}. The blob inputs below refer to these files by clean
@@ -560,7 +564,7 @@ namespace bnNETElasticSearchManagementService.Services
                 // the archiv tenant filter for that database applies to OCR events too.
                 var korrespondierendeBnwinsDb = GetKorrespondierendeBnwinsDb(uniqueConnectionStringsArchivdaten, uniqueDbConnectionString);
                 File.AppendAllText(Path.Combine(pipelineDirPath, "input.conf"),
-                    string.Format("\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{4}\"\r\n    jdbc_password => \"{5}\"\r\n    {3}\r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\archiv\\\\\\\\queries\\\\\\\\ocr_{6}.sql\"\r\n    clean_run => false\r\n    use_column_value => true\r\n    tracking_column => \"editdate\"\r\n    tracking_column_type => \"timestamp\"\r\n    type => \"{6}\"\r\n    last_run_metadata_path => \"{0}\\\\\\\\pipelines\\\\\\\\archiv\\\\\\\\.logstash_jdbc_last_run_ocr_{2}\"\r\n  }}\r\n\r\n", _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, scheduler ? schedulers[currentScheduler++] : "", uniqueDbConnectionString.User, uniqueDbConnectionString.Password, korrespondierendeBnwinsDb));
+                    string.Format(ArchivAdd.InputBlob, _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, scheduler ? schedulers[currentScheduler++] : "", uniqueDbConnectionString.User, uniqueDbConnectionString.Password, korrespondierendeBnwinsDb));
             }
         }
 
@@ -570,16 +574,16 @@ namespace bnNETElasticSearchManagementService.Services
             // Duplicates by the comparer are skipped so each type gets a single filter block.
             foreach (var uniqueDbConnectionString in uniqueConnectionStringsArchivdaten.Distinct(_uniqueDbComparer)) {
                 File.AppendAllText(Path.Combine(pipelineDirPath, "filter.mandanten.conf"),
-                    string.Format("\r\n  # Add Mandanten Array\r\n  if [type] == \"{0}\" {{\r\n    ruby {{\r\n      code => 'event.set(\"mandanten\", [{1}])'\r\n    }}\r\n  }}\r\n", uniqueDbConnectionString.AsCleanDbString, BuildArrayString(uniqueDbConnectionString.Mandaten)));
+                    string.Format(ArchivAdd.FilterMandanten, uniqueDbConnectionString.AsCleanDbString, BuildArrayString(uniqueDbConnectionString.Mandaten)));
             }
         }
 
         private void ArchivAddOutputWriter(string pipelineDirPath, string indexName) {
-            StandardOutputWriter(pipelineDirPath, indexName, "\r\n  elasticsearch {{\r\n    hosts => [ \"http://localhost:{3}\" ]\r\n    index => \"{2}\"\r\n    document_id => \"%{{type}}_%{{archivfileid}}\"\r\n    action => \"update\"\r\n    doc_as_upsert => true\r\n    data_stream => \"false\"\r\n    user => \"{0}\"\r\n    password => \"{1}\"\r\n  }}\r\n");
+            StandardOutputWriter(pipelineDirPath, indexName, ArchivAdd.Output);
         }
 
         private void ArchivDeletePipelineWriter() {
-            StandardPipelineWriter("\r\n- pipeline.id: archiv_delete\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\archiv\\\\\\\\delete\\\\\\\\*.conf\"\r\n");
+            StandardPipelineWriter(ArchivDelete.Pipeline);
         }
 
         private void ArchivDeleteInputWriter(string pipelineDirPath, Dictionary<string, IEnumerable<DtoUniqueConnectionString>> uniqueDbs, bool scheduler = false) {
@@ -587,12 +591,12 @@ namespace bnNETElasticSearchManagementService.Services
 
             foreach (var uniqueDbConnectionString in uniqueConnectionStringsArchivdaten) {
                 File.AppendAllText(Path.Combine(pipelineDirPath, "input.conf"),
-                    string.Format("\r\n  jdbc {{\r\n    jdbc_driver_library => \"{0}\\\\\\\\drivers\\\\\\\\mssql-jdbc.jar\"\r\n    jdbc_driver_class => \"com.microsoft.sqlserver.jdbc.SQLServerDriver\"\r\n    jdbc_connection_string => \"{1}\"\r\n    jdbc_default_timezone => \"Europe/Berlin\"\r\n    jdbc_user => \"{3}\"\r\n    jdbc_password => \"{4}\"\r\n    schedule => \" */10 6-19 * * *\" \r\n    statement_filepath => \"{0}\\\\\\\\pipelines\\\\\\\\archiv\\\\\\\\queries\\\\\\\\delete.sql\"\r\n    clean_run => false\r\n    use_column_value => true\r\n    tracking_column => \"editdate\"\r\n    tracking_column_type => \"timestamp\"\r\n    type => \"{2}\"\r\n    last_run_metadata_path => \"{0}\\\\\\\\pipelines\\\\\\\\archiv\\\\\\\\.logstash_jdbc_last_run_delete_{2}\"\r\n  }}\r\n\r\n", _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
+                    string.Format(ArchivDelete.Input, _logstashDirectory.Escape(), BuildSqlConnectionString(uniqueDbConnectionString), uniqueDbConnectionString.AsCleanDbString, uniqueDbConnectionString.User, uniqueDbConnectionString.Password));
             }
         }
 
         private void ArchivDeleteOutputWriter(string pipelineDirPath, string indexName) {
-            StandardOutputWriter(pipelineDirPath, indexName, "\r\n  elasticsearch {{\r\n    hosts => [ \"http://localhost:{3}\" ]\r\n    index => \"{2}\"\r\n    document_id => \"%{{type}}_%{{archivfileid}}\"\r\n    action => \"delete\"\r\n    data_stream => \"false\"\r\n    user => \"{0}\"\r\n    password => \"{1}\"\r\n  }}\r\n");
+            StandardOutputWriter(pipelineDirPath, indexName, ArchivDelete.Output);
         }
 
         private void StandardPipelineWriter(string pipelinesYamlContents) {
@@ -690,7 +694,7 @@ namespace bnNETElasticSearchManagementService.Services
 
             // register the delete pipeline in the pipelines.yml if it is not present
             if (!PipelineExists(_pipelinesYamlPath, index + "_delete")) {
-                File.AppendAllText(_pipelinesYamlPath, string.Format("\r\n- pipeline.id: {1}_delete\r\n  pipeline.batch.size: 1000\r\n  pipeline.batch.delay: 10\r\n  pipeline.ecs_compatibility: disabled\r\n  path.config: \"{0}\\\\\\\\pipelines\\\\\\\\{1}\\\\\\\\delete\\\\\\\\*.conf\"\r\n", _logstashDirectory.Escape(), index));
+                File.AppendAllText(_pipelinesYamlPath, string.Format(PipelineConf.NightlyDeletePipeline, _logstashDirectory.Escape(), index));
             }
 
             // copy static nightly delete files
