@@ -1,5 +1,6 @@
 using System.Configuration;
 using bnNETElasticSearchManagementService.Comparer;
+using bnNETElasticSearchManagementService.Config;
 using bnNETElasticSearchManagementService.Factories;
 using bnNETElasticSearchManagementService.Factories.Contracts;
 using bnNETElasticSearchManagementService.Inftrastructure;
@@ -61,8 +62,8 @@ namespace bnNETElasticSearchManagementService {
 
             var elasticSearchPort = ConfigurationManager.AppSettings["ElasticSearchPort"];
             if (string.IsNullOrWhiteSpace(elasticSearchPort))
-                elasticSearchPort = "9200";
-            b.Register(_ => new IndexService("localhost", elasticSearchPort, "elastic", "<elastic-password>", "")).As<IIndexService>().SingleInstance();
+                elasticSearchPort = ElasticConfig.ElasticPort;
+            b.Register(_ => new IndexService(ElasticConfig.ElasticHost, elasticSearchPort, ElasticConfig.ElasticUser, "<elastic-password>", "")).As<IIndexService>().SingleInstance();
 
             var elasticSearchDirectory = ConfigurationManager.AppSettings["ElasticSearchDirectory"];
             if (string.IsNullOrWhiteSpace(elasticSearchDirectory))

@@ -1,3 +1,4 @@
+using bnNETElasticSearchManagementService.Config;
 using bnNETElasticSearchManagementService.Factories.Contracts;
 using bnNETElasticSearchManagementService.Model.ElasticSearchSettings;
 using Alvedor.ElasticSearch.Library.Services;
@@ -19,7 +20,7 @@ namespace bnNETElasticSearchManagementService.Factories
         /// </summary>
         public IManagementService CreateManagementService(string password)
         {
-            return new ManagementService("localhost", _elasticSearchPort, "elastic", password);
+            return new ManagementService(ElasticConfig.ElasticHost, _elasticSearchPort, ElasticConfig.ElasticUser, password);
         }
     }
 }

@@ -1,4 +1,6 @@
+using bnNETElasticSearchManagementService.Config;
 using bnNETElasticSearchManagementService.Helper;
+using bnNETElasticSearchManagementService.Helper.Konstanten;
 using bnNETElasticSearchManagementService.Model;
 using bnNETElasticSearchManagementService.Model.ElasticSearchSettings;
 using bnNETElasticSearchManagementService.Services.Contracts;
@@ -107,14 +109,14 @@ namespace bnNETElasticSearchManagementService.Services
             DeployJdbcDriver(tempToolsPath);
             DeployJdbcAuthDll(tempToolsPath);
             DeployNssm(tempToolsPath, "logstash");
-            NssmInstallService("logstash", "SERVICE_DELAYED_AUTO_START", _logstashCpuAffinity);
+            NssmInstallService("logstash", NssmServiceStartType.Verzoegert, _logstashCpuAffinity);
 
             DeployNssm(tempToolsPath, "kibana");
-            NssmInstallService("kibana", "SERVICE_DEMAND_START");
+            NssmInstallService("kibana", NssmServiceStartType.Manuell);
 
         }
 
-        public void UpdateNssmForService(string serviceName, string serviceStartType = @"SERVICE_AUTO_START", string cpuAffinity = "")
+        public void UpdateNssmForService(string serviceName, string serviceStartType = NssmServiceStartType.Automatisch, string cpuAffinity = "")
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(UpdateNssmForService)}({serviceName}, {serviceStartType})");
 
@@ -300,7 +302,7 @@ namespace bnNETElasticSearchManagementService.Services
             var kibanaPath = Path.Combine(_elasticSearchDirectory, "kibana", "config", "kibana.yml");
             var kibanaTemplate = File.ReadAllText(kibanaPath);
             File.WriteAllText(kibanaPath,
-                              string.Format(kibanaTemplate, @"kibana_system", @"<KIBANA_SYSTEM_PASSWORD>", _elasticSearchPort, _kibanaPort));
+                              string.Format(kibanaTemplate, ElasticConfig.KibanaSystemUser, @"<KIBANA_SYSTEM_PASSWORD>", _elasticSearchPort, _kibanaPort));
         }
 
         private void DeployNssm(string sourcePath, string serviceName)
@@ -366,7 +368,7 @@ namespace bnNETElasticSearchManagementService.Services
             processInst?.WaitForExit();
         }
 
-        private void NssmInstallService(string serviceName, string startType = @"SERVICE_AUTO_START", string cpuAffinity = "")
+        private void NssmInstallService(string serviceName, string startType = NssmServiceStartType.Automatisch, string cpuAffinity = "")
         {
             _logger.LogTrace($"{nameof(DeploymentService)}.{nameof(NssmInstallService)}({serviceName}, {startType})");
 

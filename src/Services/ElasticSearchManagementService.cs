@@ -1,3 +1,4 @@
+using bnNETElasticSearchManagementService.Config;
 using bnNETElasticSearchManagementService.Helper;
 using bnNETElasticSearchManagementService.Model;
 using bnNETElasticSearchManagementService.Model.ElasticSearchSettings;
@@ -385,7 +386,7 @@ namespace bnNETElasticSearchManagementService.Services
 			_logger.LogTrace($"{nameof(ElasticSearchManagementService)}.{nameof(CheckAndUpdateUniqueDbInLogGrunddatenAsync)}()");
 
 			var alvedorUserDb = _bnControlIniReader.GetValue("SQLConnect", "ALVEDORUser", string.Empty);
-			var uniqueDbsSerialized = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, "ElasticUniqueDbs").ConfigureAwait(false);
+			var uniqueDbsSerialized = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.ElasticUniqueDbsFeldname).ConfigureAwait(false);
 
 			// The unique databases are written only when the field is empty or whitespace. An
 			// existing value is never overwritten, even if the settings file has changed since.
@@ -393,7 +394,7 @@ namespace bnNETElasticSearchManagementService.Services
 			{
 				var uniqueDbs = await _mandantenService.GetUniqueDbsAsync(Path.Combine(_appPath, "bnSettings.xml")).ConfigureAwait(false);
 				uniqueDbsSerialized = JsonConvert.SerializeObject(uniqueDbs);
-				await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, "ElasticUniqueDbs", uniqueDbsSerialized).ConfigureAwait(false);
+				await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.ElasticUniqueDbsFeldname, uniqueDbsSerialized).ConfigureAwait(false);
 			}
 		}
 
@@ -403,35 +404,35 @@ namespace bnNETElasticSearchManagementService.Services
 
 			var alvedorUserDb = _bnControlIniReader.GetValue("SQLConnect", "ALVEDORUser", string.Empty);
 
-			var indexingTargetAdressen = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, "ElasticIndexTargetAdressen").ConfigureAwait(false);
-			var indexingTargetAktivitaeten = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, "ElasticIndexTargetAktivitaeten").ConfigureAwait(false);
-			var indexingTargetArchiv = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, "ElasticIndexTargetArchiv").ConfigureAwait(false);
-			var indexingTargetArtikel = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, "ElasticIndexTargetArtikel").ConfigureAwait(false);
+			var indexingTargetAdressen = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.ElasticIndexingTargetAdressenFeldname).ConfigureAwait(false);
+			var indexingTargetAktivitaeten = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.ElasticIndexingTargetAktivitaetenFeldname).ConfigureAwait(false);
+			var indexingTargetArchiv = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.ElasticIndexingTargetArchivFeldname).ConfigureAwait(false);
+			var indexingTargetArtikel = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.ElasticIndexingTargetArtikelFeldname).ConfigureAwait(false);
 
 			// Each indexing target is filled only when it is empty or whitespace. Stored targets
 			// are left as they are.
 			if (string.IsNullOrWhiteSpace(indexingTargetAdressen))
 			{
 				var target = _logstashPipelineService.GetIndexingTarget(Index.Adressen);
-				await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, "ElasticIndexTargetAdressen", target).ConfigureAwait(false);
+				await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.ElasticIndexingTargetAdressenFeldname, target).ConfigureAwait(false);
 			}
 
 			if (string.IsNullOrWhiteSpace(indexingTargetAktivitaeten))
 			{
 				var target = _logstashPipelineService.GetIndexingTarget(Index.Aktivitaeten);
-				await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, "ElasticIndexTargetAktivitaeten", target).ConfigureAwait(false);
+				await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.ElasticIndexingTargetAktivitaetenFeldname, target).ConfigureAwait(false);
 			}
 
 			if (string.IsNullOrWhiteSpace(indexingTargetArchiv))
 			{
 				var target = _logstashPipelineService.GetIndexingTarget(Index.Archiv);
-				await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, "ElasticIndexTargetArchiv", target).ConfigureAwait(false);
+				await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.ElasticIndexingTargetArchivFeldname, target).ConfigureAwait(false);
 			}
 
 			if (string.IsNullOrWhiteSpace(indexingTargetArtikel))
 			{
 				var target = _logstashPipelineService.GetIndexingTarget(Index.Artikel);
-				await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, "ElasticIndexTargetArtikel", target).ConfigureAwait(false);
+				await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.ElasticIndexingTargetArtikelFeldname, target).ConfigureAwait(false);
 			}
 		}
 
@@ -549,7 +550,7 @@ namespace bnNETElasticSearchManagementService.Services
 			_logger.LogTrace($"{nameof(ElasticSearchManagementService)}.{nameof(ElasticHostNotExistsOrChanged)}()");
 
 			var alvedorUserDb = _bnControlIniReader.GetValue("SQLConnect", "ALVEDORUser", string.Empty);
-			var server = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, "ElasticServer").ConfigureAwait(false);
+			var server = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.ElasticHostFeldname).ConfigureAwait(false);
 
 			// The comparison ignores case in the current culture. An empty stored server always
 			// counts as changed.
@@ -561,12 +562,12 @@ namespace bnNETElasticSearchManagementService.Services
 			_logger.LogTrace($"{nameof(ElasticSearchManagementService)}.{nameof(TriggerListenerPortNotExistsOrChanged)}()");
 
 			var alvedorUserDb = _bnControlIniReader.GetValue("SQLConnect", "ALVEDORUser", string.Empty);
-			var triggerListenerPort = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, "ElasticTriggerListenerPort").ConfigureAwait(false);
+			var triggerListenerPort = await _sqlService.ReadLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.TriggerListenerPortFeldname).ConfigureAwait(false);
 
 			// A null configured port is compared as "55555", the same fallback that
 			// SetElasticTriggerListeningPort writes. An empty configured port is compared as
 			// empty, though.
-			return string.IsNullOrEmpty(triggerListenerPort) || !string.Equals(triggerListenerPort, _triggerListenerPort ?? "55555", StringComparison.CurrentCultureIgnoreCase);
+			return string.IsNullOrEmpty(triggerListenerPort) || !string.Equals(triggerListenerPort, _triggerListenerPort ?? ElasticConfig.TriggerListenerDefaultPort, StringComparison.CurrentCultureIgnoreCase);
 		}
 
 		private async Task SetElasticHost()
@@ -578,7 +579,7 @@ namespace bnNETElasticSearchManagementService.Services
 
 			// An empty machine name falls back to "localhost". The port comes from the settings as
 			// is.
-			await _sqlService.WriteConfigToDatabaseAsync(alvedorUserDb, string.IsNullOrEmpty(hostname) ? "localhost" : hostname, _elasticSearchPort, "", "").ConfigureAwait(false);
+			await _sqlService.WriteConfigToDatabaseAsync(alvedorUserDb, string.IsNullOrEmpty(hostname) ? ElasticConfig.ElasticHost : hostname, _elasticSearchPort, "", "").ConfigureAwait(false);
 		}
 
 		private async Task SetElasticTriggerListeningPort()
@@ -588,14 +589,14 @@ namespace bnNETElasticSearchManagementService.Services
 			var alvedorUserDb = _bnControlIniReader.GetValue("SQLConnect", "ALVEDORUser", string.Empty);
 
 			// An empty or null configured port is stored as "55555".
-			await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, "ElasticTriggerListenerPort", string.IsNullOrEmpty(_triggerListenerPort) ? "55555" : _triggerListenerPort).ConfigureAwait(false);
+			await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.TriggerListenerPortFeldname, string.IsNullOrEmpty(_triggerListenerPort) ? ElasticConfig.TriggerListenerDefaultPort : _triggerListenerPort).ConfigureAwait(false);
 		}
 
 		private async Task EnableArtikelDeletedTriggerIfDisabled(Dictionary<string, IEnumerable<DtoUniqueConnectionString>> uniqueDbs)
 		{
 			_logger.LogTrace($"{nameof(ElasticSearchManagementService)}.{nameof(EnableArtikelDeletedTriggerIfDisabled)}()");
 
-			foreach (var dbStringArt in uniqueDbs.GetByDbGruppe("artikel"))
+			foreach (var dbStringArt in uniqueDbs.GetByDbGruppe(DBGruppe.Artikel))
 			{
 				var triggerDisabled = await _sqlService.ArtikelDeletedTriggerDisabledAsync(dbStringArt.AsAlvedorConnectionString).ConfigureAwait(false);
 
@@ -608,7 +609,7 @@ namespace bnNETElasticSearchManagementService.Services
 		{
 			_logger.LogTrace($"{nameof(ElasticSearchManagementService)}.{nameof(RemoveAllObsoleteArtikelDeletedRows)}()");
 
-			foreach (var dbStringArt in uniqueDbs.GetByDbGruppe("artikel"))
+			foreach (var dbStringArt in uniqueDbs.GetByDbGruppe(DBGruppe.Artikel))
 			{
 				// The cutoff is DeletionOffsetInDays from now in local time. Run at 14:00 on the
 				// 10th, it removes rows older than 14:00 on the 8th.

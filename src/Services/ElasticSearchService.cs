@@ -1,3 +1,4 @@
+using bnNETElasticSearchManagementService.Config;
 using bnNETElasticSearchManagementService.Factories.Contracts;
 using bnNETElasticSearchManagementService.Model;
 using bnNETElasticSearchManagementService.Model.ElasticSearchSettings;
@@ -73,7 +74,7 @@ namespace bnNETElasticSearchManagementService.Services
             {
                 await Task.Delay(delay).ConfigureAwait(false);
                 await _managementService.ChangePasswordAsync(
-                    user: "elastic",
+                    user: ElasticConfig.ElasticUser,
                     password: "<ELASTIC_PASSWORD>").ConfigureAwait(false);
             }, errorMsg: "Fehler beim Aendern des Passworts fuer den Benutzer `elastic`").ConfigureAwait(false);
 
@@ -84,7 +85,7 @@ namespace bnNETElasticSearchManagementService.Services
 
             await Task.Delay(DelayMiddle).ConfigureAwait(false);
             await _managementService.ChangePasswordAsync(
-                    user: "kibana_system",
+                    user: ElasticConfig.KibanaSystemUser,
                     password: "<ELASTIC_PASSWORD>").ConfigureAwait(false);
 
             await Task.Delay(DelayNormal).ConfigureAwait(false);

@@ -1,4 +1,5 @@
 using bnNETElasticSearchManagementService.Comparer;
+using bnNETElasticSearchManagementService.Config;
 using bnNETElasticSearchManagementService.Config.Logstash;
 using bnNETElasticSearchManagementService.Config.Logstash.Adressen;
 using bnNETElasticSearchManagementService.Config.Logstash.Aktivitaeten;
@@ -142,10 +143,10 @@ namespace bnNETElasticSearchManagementService.Services
             await WriteUniqueDbsToLogGrunddaten(uniqueDbs).ConfigureAwait(false);
             // The database gets the plain alias name when no target was given and none could be
             // read, matching the fallback used for the output index.
-            await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetAktivitaeten", string.IsNullOrEmpty(aktivitaetenIndexName) ? "aktivitaeten" : aktivitaetenIndexName).ConfigureAwait(false);
-            await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetAdressen", string.IsNullOrEmpty(adressenIndexName) ? "adressen" : adressenIndexName).ConfigureAwait(false);
-            await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetArtikel", string.IsNullOrEmpty(artikelIndexName) ? "artikel" : artikelIndexName).ConfigureAwait(false);
-            await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetArchiv", string.IsNullOrEmpty(archivIndexName) ? "archiv" : archivIndexName).ConfigureAwait(false);
+            await WriteIndexingTargetToLogGrunddaten(ElasticConfig.ElasticIndexingTargetAktivitaetenFeldname, string.IsNullOrEmpty(aktivitaetenIndexName) ? "aktivitaeten" : aktivitaetenIndexName).ConfigureAwait(false);
+            await WriteIndexingTargetToLogGrunddaten(ElasticConfig.ElasticIndexingTargetAdressenFeldname, string.IsNullOrEmpty(adressenIndexName) ? "adressen" : adressenIndexName).ConfigureAwait(false);
+            await WriteIndexingTargetToLogGrunddaten(ElasticConfig.ElasticIndexingTargetArtikelFeldname, string.IsNullOrEmpty(artikelIndexName) ? "artikel" : artikelIndexName).ConfigureAwait(false);
+            await WriteIndexingTargetToLogGrunddaten(ElasticConfig.ElasticIndexingTargetArchivFeldname, string.IsNullOrEmpty(archivIndexName) ? "archiv" : archivIndexName).ConfigureAwait(false);
 
             PutPipeline(_aktivitaetenAddPath, "aktivitaeten", "add", uniqueDbs,
                              AktivitaetenAddPipelineWriter,
@@ -206,7 +207,7 @@ namespace bnNETElasticSearchManagementService.Services
 
             var uniqueDbs = await _mandantenService.GetUniqueDbsAsync(Path.Combine(_appPath, "bnSettings.xml")).ConfigureAwait(false);
             await WriteUniqueDbsToLogGrunddaten(uniqueDbs).ConfigureAwait(false);
-            await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetAktivitaeten", string.IsNullOrEmpty(indexName) ? "aktivitaeten" : indexName).ConfigureAwait(false);
+            await WriteIndexingTargetToLogGrunddaten(ElasticConfig.ElasticIndexingTargetAktivitaetenFeldname, string.IsNullOrEmpty(indexName) ? "aktivitaeten" : indexName).ConfigureAwait(false);
 
             PutPipeline(_aktivitaetenAddPath, "aktivitaeten", "add", uniqueDbs,
                              AktivitaetenAddPipelineWriter,
@@ -225,7 +226,7 @@ namespace bnNETElasticSearchManagementService.Services
 
             var uniqueDbs = await _mandantenService.GetUniqueDbsAsync(Path.Combine(_appPath, "bnSettings.xml")).ConfigureAwait(false);
             await WriteUniqueDbsToLogGrunddaten(uniqueDbs).ConfigureAwait(false);
-            await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetAdressen", string.IsNullOrEmpty(indexName) ? "adressen" : indexName).ConfigureAwait(false);
+            await WriteIndexingTargetToLogGrunddaten(ElasticConfig.ElasticIndexingTargetAdressenFeldname, string.IsNullOrEmpty(indexName) ? "adressen" : indexName).ConfigureAwait(false);
 
             PutPipeline(_adressenAddPath, "adressen", "add", uniqueDbs,
                              AdressenAddPipelineWriter,
@@ -245,7 +246,7 @@ namespace bnNETElasticSearchManagementService.Services
 
             var uniqueDbs = await _mandantenService.GetUniqueDbsAsync(Path.Combine(_appPath, "bnSettings.xml")).ConfigureAwait(false);
             await WriteUniqueDbsToLogGrunddaten(uniqueDbs).ConfigureAwait(false);
-            await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetArtikel", string.IsNullOrEmpty(indexName) ? "artikel" : indexName).ConfigureAwait(false);
+            await WriteIndexingTargetToLogGrunddaten(ElasticConfig.ElasticIndexingTargetArtikelFeldname, string.IsNullOrEmpty(indexName) ? "artikel" : indexName).ConfigureAwait(false);
 
             PutPipeline(_artikelAddPath, "artikel", "add", uniqueDbs,
                              ArtikelAddPipelineWriter,
@@ -270,7 +271,7 @@ namespace bnNETElasticSearchManagementService.Services
 
             var uniqueDbs = await _mandantenService.GetUniqueDbsAsync(Path.Combine(_appPath, "bnSettings.xml")).ConfigureAwait(false);
             await WriteUniqueDbsToLogGrunddaten(uniqueDbs).ConfigureAwait(false);
-            await WriteIndexingTargetToLogGrunddaten("ElasticIndexTargetArchiv", string.IsNullOrEmpty(indexName) ? "archiv" : indexName).ConfigureAwait(false);
+            await WriteIndexingTargetToLogGrunddaten(ElasticConfig.ElasticIndexingTargetArchivFeldname, string.IsNullOrEmpty(indexName) ? "archiv" : indexName).ConfigureAwait(false);
 
             PutPipeline(_archivAddPath, "archiv", "add", uniqueDbs,
                              ArchivAddPipelineWriter,
@@ -607,7 +608,7 @@ namespace bnNETElasticSearchManagementService.Services
             // The four format arguments are user, password, index name and port, in the order the
             // templates expect.
             File.AppendAllText(Path.Combine(pipelineDirPath, "output.conf"),
-                string.Format(outputConfContents, "elastic", "<ELASTIC_PASSWORD>", indexName, _elasticSearchPort));
+                string.Format(outputConfContents, ElasticConfig.ElasticUser, "<ELASTIC_PASSWORD>", indexName, _elasticSearchPort));
         }
 
         private void PutPipeline(string pipelineDirPath, string index, string type, Dictionary<string, IEnumerable<DtoUniqueConnectionString>> uniqueDbs,
@@ -705,7 +706,7 @@ namespace bnNETElasticSearchManagementService.Services
             // arguments as the outputs. input.conf additionally takes SchedulerDeleteTemplate as
             // {4}.
             File.WriteAllText(Path.Combine(pipelineDirPath, "input.conf"),
-                string.Format(inputConfTemplate, "elastic", "<ELASTIC_PASSWORD>", index, _elasticSearchPort, SchedulerDeleteTemplate));
+                string.Format(inputConfTemplate, ElasticConfig.ElasticUser, "<ELASTIC_PASSWORD>", index, _elasticSearchPort, SchedulerDeleteTemplate));
 
             var filterConfTemplate = File.ReadAllText(Path.Combine(nightlyDeleteDirectory, "filter.conf"));
             // Passing no arguments still runs string.Format, so doubled braces in the template
@@ -715,7 +716,7 @@ namespace bnNETElasticSearchManagementService.Services
 
             var outputConfTemplate = File.ReadAllText(Path.Combine(nightlyDeleteDirectory, "output.conf"));
             File.WriteAllText(Path.Combine(pipelineDirPath, "output.conf"),
-                string.Format(outputConfTemplate, "elastic", "<ELASTIC_PASSWORD>", index, _elasticSearchPort));
+                string.Format(outputConfTemplate, ElasticConfig.ElasticUser, "<ELASTIC_PASSWORD>", index, _elasticSearchPort));
         }
 
         private bool PipelineExists(string pipelinesYamlPath, string pipelineName) {
@@ -768,7 +769,7 @@ namespace bnNETElasticSearchManagementService.Services
             var alvedorUserDb = _bnControlIniReader.GetValue("SQLConnect", "ALVEDORUser", string.Empty);
 
             var uniqueDbsSerialized = JsonConvert.SerializeObject(uniqueDbs);
-            await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, "ElasticUniqueDbs", uniqueDbsSerialized).ConfigureAwait(false);
+            await _sqlService.WriteLogGrunddatenFeldAsync(alvedorUserDb, ElasticConfig.ElasticUniqueDbsFeldname, uniqueDbsSerialized).ConfigureAwait(false);
         }
 
         private async Task WriteIndexingTargetToLogGrunddaten(string feldname, string value) {

@@ -1,4 +1,5 @@
 using bnNETElasticSearchManagementService.Comparer;
+using bnNETElasticSearchManagementService.Config;
 using bnNETElasticSearchManagementService.Helper;
 using bnNETElasticSearchManagementService.Model;
 using bnNETElasticSearchManagementService.Model.BnSettings;
@@ -90,27 +91,27 @@ namespace bnNETElasticSearchManagementService.Services
         private Dictionary<string, IEnumerable<DtoUniqueConnectionString>> BuildUniqueConnectionStringsWithMandanten(DtoUniqueDbCollection dbs) => new()
         {
             {
-                "aktivitaetenmanagement",
+                DBGruppe.Aktivitaeten,
                 PatchMandanten(dbs.Aktivitaeten)
             },
             {
-                "adressen",
+                DBGruppe.Adressen,
                 PatchMandanten(dbs.Adressen)
             },
             {
-                "artikel",
+                DBGruppe.Artikel,
                 PatchMandanten(dbs.Artikel, true)
             },
             {
-                "referenzdaten",
+                DBGruppe.Referenzen,
                 PatchMandanten(dbs.Referenzen)
             },
             {
-                "archivdaten",
+                DBGruppe.Archiv,
                 PatchMandanten(dbs.Archiv)
             },
             {
-                "archiv_blobs",
+                DBGruppe.ArchivBlobs,
                 PatchMandanten(dbs.ArchivBlobs)
             }
         };

@@ -1,3 +1,4 @@
+using bnNETElasticSearchManagementService.Config;
 using bnNETElasticSearchManagementService.Model.TcpListener;
 using bnNETElasticSearchManagementService.Model.TcpListener.Enums;
 using bnNETElasticSearchManagementService.Model.TcpListener.Enums;
@@ -66,19 +67,19 @@ namespace bnNETElasticSearchManagementService.Services
                         // manual rebuild path.
                         switch (trigger.Payload.DatenbankFamilie)
                         {
-                            case "aktivitaetenmanagement":
+                            case DBGruppe.Aktivitaeten:
                                 string indexNameAktivitaeten = await _indexService.CreateIndexAsync(Index.Aktivitaeten).ConfigureAwait(false);
                                 await _logstashPipelineService.RebuildPipelineAktivitaetenAsync(true, indexNameAktivitaeten).ConfigureAwait(false);
                                 break;
-                            case "adressen":
+                            case DBGruppe.Adressen:
                                 string indexNameAdressen = await _indexService.CreateIndexAsync(Index.Adressen).ConfigureAwait(false);
                                 await _logstashPipelineService.RebuildPipelineAdressenAsync(true, indexNameAdressen).ConfigureAwait(false);
                                 break;
-                            case "referenzdaten":
+                            case DBGruppe.Referenzen:
                                 string indexNameArtikel = await _indexService.CreateIndexAsync(Index.Artikel).ConfigureAwait(false);
                                 await _logstashPipelineService.RebuildPipelineArtikelAsync(true, indexNameArtikel).ConfigureAwait(false);
                                 break;
-                            case "archivdaten":
+                            case DBGruppe.Archiv:
                                 string indexNameArchiv = await _indexService.CreateIndexAsync(Index.Archiv).ConfigureAwait(false);
                                 await _logstashPipelineService.RebuildPipelineArchivAsync(true, indexNameArchiv).ConfigureAwait(false);
                                 break;

@@ -1,3 +1,4 @@
+using bnNETElasticSearchManagementService.Config;
 using bnNETElasticSearchManagementService.Helper;
 using Alvedor.bnNETServiceBasics.Logging.Contracts;
 using Alvedor.bnNETServiceBasics.Settings;
@@ -101,7 +102,7 @@ namespace bnNETElasticSearchManagementService.Model.ElasticSearchSettings
             // Any non-integer value, such as "5m", falls back to 5 minutes. Zero or negative
             // numbers pass unchanged.
             if (string.IsNullOrWhiteSpace(Value) || !int.TryParse(Value, out _))
-                Value = "5";
+                Value = ElasticConfig.DefaultCheckIntervalInMinutes;
         }
     }
     
@@ -159,7 +160,7 @@ namespace bnNETElasticSearchManagementService.Model.ElasticSearchSettings
 
             // Empty falls back to 5601.
             if (string.IsNullOrWhiteSpace(Value))
-                Value = "5601";
+                Value = ElasticConfig.KibanaPort;
         }
     }
 
@@ -210,7 +211,7 @@ namespace bnNETElasticSearchManagementService.Model.ElasticSearchSettings
             
             // The setting is obligatory, but a blank value still falls back to 9200.
             if (string.IsNullOrWhiteSpace(Value))
-                Value = "9200";
+                Value = ElasticConfig.ElasticPort;
         }
     }
     

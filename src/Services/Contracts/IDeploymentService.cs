@@ -1,3 +1,5 @@
+using bnNETElasticSearchManagementService.Helper.Konstanten;
+
 namespace bnNETElasticSearchManagementService.Services.Contracts
 {
     internal interface IDeploymentService
@@ -20,7 +22,7 @@ namespace bnNETElasticSearchManagementService.Services.Contracts
         /// <summary>
         /// The cpuAffinity default is empty.
         /// </summary>
-        void UpdateNssmForService(string serviceName, string serviceStartType = "SERVICE_AUTO_START", string cpuAffinity = "");
+        void UpdateNssmForService(string serviceName, string serviceStartType = NssmServiceStartType.Automatisch, string cpuAffinity = "");
         void FillElasticSearchConfigFiles();
         void FillLogstashConfigFiles();
         void FillKibanaConfigFiles();
