@@ -6,8 +6,8 @@ namespace bnNETElasticSearchManagementService.Helper.Konstanten
     internal static class NssmServiceStartType
     {
         /// <summary>
-        /// Values passed to NSSM as the service start type. The string in the UpdateNssmForService
-        /// default matches Automatisch.
+        /// Values passed to NSSM as the service start type; Automatisch is the default of
+        /// UpdateNssmForService.
         /// </summary>
         internal const string Automatisch = "SERVICE_AUTO_START";
         internal const string Verzoegert = "SERVICE_DELAYED_AUTO_START";
