@@ -452,7 +452,7 @@ namespace bnNETElasticSearchManagementService.Services
             if (processorCount == 0) return FallbackWorkerCount; //https://www.elastic.co/guide/en/logstash/current/logstash-settings-file.html
 
             // Wenn mehr als ein virtueller Kern vorhanden ist, sollten je ein virtueller Thread pro zugeordnetem vCPU-Kern konfiguriert werden
-            var vCPUserCore = (int)Math.Floor(decimal.Divide(processorCount, 2));
+            var vCPUserCore = processorCount / 2;
 
             return vCPUserCore == 0 ? processorCount.ToString() : vCPUserCore.ToString();
         }
