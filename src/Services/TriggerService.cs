@@ -1,7 +1,6 @@
 using bnNETElasticSearchManagementService.Config;
 using bnNETElasticSearchManagementService.Model.TcpListener;
 using bnNETElasticSearchManagementService.Model.TcpListener.Enums;
-using bnNETElasticSearchManagementService.Model.TcpListener.Enums;
 using bnNETElasticSearchManagementService.Services.Contracts;
 using ALVEDOR.Logging;
 using Alvedor.ElasticSearch.Library.Model.Enums;
